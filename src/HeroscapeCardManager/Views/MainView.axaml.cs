@@ -1,0 +1,465 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using HeroscapeCardManager.Services;
+using HeroscapeCardManager.ViewModels;
+using System;
+using System.Reactive;
+
+namespace HeroscapeCardManager.Views;
+
+public partial class MainView : Window
+{
+    private bool _confirmedClose;
+    private CollectionView? _collectionWin;
+    private AutoBuildView? _autoBuildWin;
+    private AiAssistWindow? _aiAssistWin;
+
+    public MainView()
+    {
+        InitializeComponent();
+    }
+
+    protected override void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        FitToScreen();
+    }
+
+    /// <summary>Clamp the window's width and height to the available working
+    /// area of the screen the window will land on. If we had to shrink, we
+    /// also re-center it so the title bar isn't pushed off the top edge.</summary>
+    private void FitToScreen()
+    {
+        try
+        {
+            var screen = Screens?.ScreenFromWindow(this) ?? Screens?.Primary;
+            if (screen is null) return;
+            // Working area is in *physical* pixels; Width/Height are in *device-
+            // independent* units. Convert.
+            double scale = screen.Scaling > 0 ? screen.Scaling : 1.0;
+            double availW = screen.WorkingArea.Width  / scale;
+            double availH = screen.WorkingArea.Height / scale;
+            const double pad = 16;
+            double w = Math.Min(Width,  availW - pad);
+            double h = Math.Min(Height, availH - pad);
+            w = Math.Max(w, MinWidth);
+            h = Math.Max(h, MinHeight);
+            bool shrank = w < Width || h < Height;
+
+            Width  = w;
+            Height = h;
+
+            if (shrank)
+            {
+                // Center within the working area so the titlebar is visible.
+                var wa = screen.WorkingArea;
+                int winW = (int)(w * scale);
+                int winH = (int)(h * scale);
+                int x = wa.X + Math.Max(0, (wa.Width  - winW) / 2);
+                int y = wa.Y + Math.Max(0, (wa.Height - winH) / 2);
+                Position = new PixelPoint(x, y);
+            }
+        }
+        catch (Exception ex)
+        {
+            // Best-effort — never let screen-fit logic interfere with startup.
+            DebugLog.Log($"FitToScreen failed: {ex.Message}");
+        }
+    }
+
+    private MainViewModel Vm => (MainViewModel)DataContext!;
+
+    private void CloseChildWindows()
+    {
+        try { _collectionWin?.Close(); } catch { }
+        try { _autoBuildWin?.Close(); } catch { }
+        _collectionWin  = null;
+        _autoBuildWin   = null;
+    }
+
+    protected override async void OnClosing(WindowClosingEventArgs e)
+    {
+        if (_confirmedClose)
+        {
+            CloseChildWindows();
+            Vm.Dispose();
+            base.OnClosing(e);
+            return;
+        }
+
+        if (!DatabaseService.HasSessionChanges)
+        {
+            CloseChildWindows();
+            DatabaseService.DiscardSession();
+            Vm.Dispose();
+            base.OnClosing(e);
+            return;
+        }
+
+        // There are unsaved changes; prompt the user with a 3-way choice.
+        e.Cancel = true;
+
+        int additions = DatabaseService.SessionAdditions;
+        int edits     = DatabaseService.SessionEdits;
+        int deletions = DatabaseService.SessionDeletions;
+
+        var parts = new System.Collections.Generic.List<string>();
+        if (additions > 0) parts.Add($"{additions} addition{(additions == 1 ? "" : "s")}");
+        if (edits     > 0) parts.Add($"{edits} edit{(edits == 1 ? "" : "s")}");
+        if (deletions > 0) parts.Add($"{deletions} deletion{(deletions == 1 ? "" : "s")}");
+        string changeSummary = string.Join(", ", parts);
+
+        string message = $"You have unsaved changes:\n\n{changeSummary}\n\nWhat would you like to do?";
+
+        CloseChoice result = await ShowThreeButtonDialog(message, "Unsaved Changes");
+
+        if (result == CloseChoice.SaveAndClose)
+        {
+            DatabaseService.CommitSession();
+            _confirmedClose = true;
+            Close();
+        }
+        else if (result == CloseChoice.Discard)
+        {
+            DatabaseService.DiscardSession();
+            _confirmedClose = true;
+            Close();
+        }
+        // Cancel — do nothing, window stays open
+    }
+
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+
+        // Toolbar buttons: direct Button.Click handlers.
+        ((Button)this.FindControl<Button>("BtnAddCard")!).Click      += BtnAddCard_Click;
+        ((Button)this.FindControl<Button>("BtnEditCard")!).Click     += BtnEditCard_Click;
+        ((Button)this.FindControl<Button>("BtnArmy")!).Click         += BtnArmy_Click;
+        ((Button)this.FindControl<Button>("BtnAutoBuild")!).Click    += BtnAutoBuild_Click;
+        ((Button)this.FindControl<Button>("BtnCollection")!).Click   += BtnCollection_Click;
+        ((Button)this.FindControl<Button>("BtnAiAssist")!).Click     += BtnAiAssist_Click;
+        ((Button)this.FindControl<Button>("BtnDonate")!).Click         += BtnDonate_Click;
+        ((Button)this.FindControl<Button>("BtnCheckUpdates")!).Click  += BtnCheckUpdates_Click;
+        ((Button)this.FindControl<Button>("BtnHelp")!).Click          += BtnHelp_Click;
+        ((Button)this.FindControl<Button>("BtnAdvancedBond")!).Click  += BtnAdvancedBond_Click;
+
+        // Card image double-click → open detail dialog
+        var cardImageBorder = (Border)this.FindControl<Border>("CardImageBorder")!;
+        cardImageBorder.PointerPressed += CardImage_PointerPressed;
+
+        // Wire modal error dialog
+        Vm.ShowArmyError = msg => ShowMessageAsync(msg, "Cannot Add to Army");
+
+        // Hook ItemsControl item clicks.
+        HookItemsControlClicks();
+
+        // Global keyboard navigation: ← / → step through the cards. Uses the
+        // tunnel-on-this-view so it catches the event regardless of focus.
+        AddHandler(KeyDownEvent, OnMainViewKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>
+    /// Catches Click on any Button descendant; OnTemplatedButtonClick only
+    /// acts when the sender is one of the templated item buttons, whose
+    /// DataContext is then the CardEntry.
+    /// </summary>
+    private void HookItemsControlClicks()
+    {
+        AddHandler(Button.ClickEvent, OnTemplatedButtonClick, RoutingStrategies.Bubble);
+    }
+
+    private async void OnTemplatedButtonClick(object? sender, RoutedEventArgs e)
+    {
+        // Only intercept clicks from the templated title buttons / EditCard buttons.
+        if (e.Source is not Button btn) return;
+        // The templated button has no Name, which lets us tell it apart from
+        // named toolbar/nav buttons (BtnAddCard, BtnPrevCard, etc.).
+        if (!string.IsNullOrEmpty(btn.Name)) return;
+        if (btn.DataContext is not Heroscape.CardDb.CardEntry card) return;
+
+        await Vm.FocusSettledDelayAsync();
+
+        var claimType = btn.Parent is Control host ? host.Classes.ToString() : "";
+        if (claimType.Contains("BondUnclaim"))
+        {
+            Vm.UnclaimCommand.Execute(null);
+            return;
+        }
+
+        if (Vm.TryGetArmyCard(card.Name) != null)
+        {
+            Vm.NavigateToArmyCardCommand.Execute(card);
+            return;
+        }
+
+        // Claim — only meaningful for bond cards.
+        var isBond = btn.Parent is Control host2 && host2.Classes.ToString().Contains("BondClaim");
+        if (!isBond) return;
+
+        if (card.ArmyBondPartnerOverride is { } overridePartner
+            && Vm.HasArmyCard(overridePartner))
+        {
+            Vm.ClaimAtConfiguredBondPartnerCommand.Execute(card);
+            return;
+        }
+        var partners = Vm.ClaimableArmyPartners(card);
+        if (partners.Count == 0) return;
+        if (partners.Count == 1)
+            Vm.ClaimForPartnerCommand.Execute(new object[] { card, partners[0] });
+        else
+            Vm.ClaimOpenForCommand.Execute(card);
+    }
+
+    /// <summary>
+    /// Global keyboard navigation: ← goes to the previous card in the
+    /// current selection, → goes to the next. Bound via the MainView
+    /// tunnel handler so it fires regardless of which child (if any) has
+    /// focus. Suppressed while a TextBox / AutoCompleteBox (or a control
+    /// inside one) has focus so arrow keys in a text field don't step cards.
+    /// </summary>
+    private void OnMainViewKeyDown(object? sender, KeyEventArgs e)
+    {
+        var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+        if (focused is TextBox or AutoCompleteBox) return;
+        if (focused is Control ctrl &&
+            (ctrl.FindAncestorOfType<TextBox>() is not null ||
+             ctrl.FindAncestorOfType<AutoCompleteBox>() is not null)) return;
+
+        if (e.Key == Key.Left)
+        {
+            Vm.PrevCardCommand.Execute(Unit.Default).Subscribe();
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Right)
+        {
+            Vm.NextCardCommand.Execute(Unit.Default).Subscribe();
+            e.Handled = true;
+        }
+    }
+
+    // -----------------------------------------------------------------------
+    // Toolbar handlers
+    // -----------------------------------------------------------------------
+    private async void BtnAddCard_Click(object? sender, RoutedEventArgs e)
+    {
+        var vm = new AddCardViewModel(null);
+        var win = new AddCardView { DataContext = vm };
+        await win.ShowDialog(this);
+        Vm.LoadAllCardsAndSelect(vm.LastSavedName);
+        _collectionWin?.ReloadCards();
+    }
+
+    private async void BtnEditCard_Click(object? sender, RoutedEventArgs e)
+    {
+        if (Vm.CurrentCard is null) return;
+        var vm = new AddCardViewModel(Vm.CurrentCard);
+        var win = new AddCardView { DataContext = vm };
+        await win.ShowDialog(this);
+        Vm.LoadAllCardsAndSelect(vm.LastSavedName);
+        _collectionWin?.ReloadCards();
+    }
+
+    private void BtnArmy_Click(object? sender, RoutedEventArgs e)
+    {
+        var vm = new ArmyViewModel(Vm.ArmyCards, Vm.PointsLimit);
+        var win = new ArmyView { DataContext = vm };
+        win.Show(this);
+    }
+
+    private void BtnAutoBuild_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_autoBuildWin is not null) { _autoBuildWin.Activate(); return; }
+
+        var vm = new AutoBuildViewModel();
+        var win = new AutoBuildView { DataContext = vm };
+        _autoBuildWin = win;
+        win.Closed += (_, _) => { _autoBuildWin = null; };
+        win.Show(this);
+    }
+
+    private void BtnCollection_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_collectionWin is not null) { _collectionWin.Activate(); return; }
+
+        var vm  = new CollectionViewModel();
+        var win = new CollectionView { DataContext = vm };
+        _collectionWin = win;
+
+        win.NavigateToCard = name =>
+        {
+            Vm.NavigateToCardByName(name);
+            Activate(); // bring main window forward
+        };
+
+        vm.OnExternalDatabaseChanged += () => Vm.NotifyDatabaseChanged();
+
+        win.Closed += (_, _) =>
+        {
+            _collectionWin = null;
+            Vm.NotifyDatabaseChanged();
+        };
+        win.Show();
+    }
+
+    private void BtnAiAssist_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_aiAssistWin is not null) { _aiAssistWin.Activate(); return; }
+
+        var win = new AiAssistWindow();
+        _aiAssistWin = win;
+        win.Closed += (_, _) => { _aiAssistWin = null; };
+        win.Show();
+    }
+
+    private async void BtnDonate_Click(object? sender, RoutedEventArgs e)
+    {
+        var launcher = TopLevel.GetTopLevel(this)?.Launcher;
+        if (launcher is not null)
+        {
+            await launcher.LaunchUriAsync(new Uri("https://paypal.me/exampledonations"));
+        }
+    }
+
+    private async void BtnCheckUpdates_Click(object? sender, RoutedEventArgs e)
+    {
+        var dialog = new UpdateDialog();
+        await dialog.ShowDialog(this);
+    }
+
+    private async void BtnHelp_Click(object? sender, RoutedEventArgs e)
+    {
+        var dialog = new HelpDialog();
+        await dialog.ShowDialog(this);
+    }
+
+    private void BtnAdvancedBond_Click(object? sender, RoutedEventArgs e)
+    {
+    }
+
+    private void CardImage_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (e.ClickCount != 2) return;
+        if (Vm.CurrentCard is null) return;
+        var dialog = new CardDetailDialog(Vm);
+        dialog.Show(this);
+    }
+
+    // -----------------------------------------------------------------------
+    // Custom dialog helpers
+    // -----------------------------------------------------------------------
+    private enum CloseChoice { SaveAndClose, Discard, Cancel }
+
+    private async System.Threading.Tasks.Task<CloseChoice> ShowThreeButtonDialog(string message, string title)
+    {
+        var dialog = new Window
+        {
+            Title = title,
+            Width = 400, Height = 180,
+            CanResize = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+
+        var result = CloseChoice.Cancel;
+
+        var saveBtn    = new Button { Content = "Save & Close", MinWidth = 110, Margin = new Avalonia.Thickness(0, 0, 8, 0) };
+        var discardBtn = new Button { Content = "Discard",      MinWidth = 90,  Margin = new Avalonia.Thickness(0, 0, 8, 0) };
+        var cancelBtn  = new Button { Content = "Cancel",       MinWidth = 80  };
+
+        saveBtn.Click    += (_, _) => { result = CloseChoice.SaveAndClose; dialog.Close(); };
+        discardBtn.Click += (_, _) => { result = CloseChoice.Discard;      dialog.Close(); };
+        cancelBtn.Click  += (_, _) => { result = CloseChoice.Cancel;       dialog.Close(); };
+
+        var panel = new StackPanel
+        {
+            Margin  = new Avalonia.Thickness(16),
+            Spacing = 12,
+            Children =
+            {
+                new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                new StackPanel
+                {
+                    Orientation         = Avalonia.Layout.Orientation.Horizontal,
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                    Spacing             = 0,
+                    Children            = { saveBtn, discardBtn, cancelBtn }
+                }
+            }
+        };
+
+        dialog.Content = panel;
+        await dialog.ShowDialog(this);
+        return result;
+    }
+
+    private async System.Threading.Tasks.Task<bool> ShowConfirmDialog(string message, string title)
+    {
+        var dialog = new Window
+        {
+            Title                 = title,
+            Width                 = 380,
+            Height                = 160,
+            CanResize             = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+
+        bool result = false;
+
+        var yesBtn = new Button { Content = "Yes", MinWidth = 80, Margin = new Avalonia.Thickness(0, 0, 8, 0) };
+        var noBtn  = new Button { Content = "No",  MinWidth = 80 };
+
+        yesBtn.Click += (_, _) => { result = true;  dialog.Close(); };
+        noBtn.Click  += (_, _) => { result = false; dialog.Close(); };
+
+        var panel = new StackPanel
+        {
+            Margin  = new Avalonia.Thickness(16),
+            Spacing = 12,
+            Children =
+            {
+                new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                new StackPanel
+                {
+                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                    Children = { yesBtn, noBtn }
+                }
+            }
+        };
+
+        dialog.Content = panel;
+        await dialog.ShowDialog(this);
+        return result;
+    }
+
+    private async System.Threading.Tasks.Task ShowMessageAsync(string message, string title)
+    {
+        var dialog = new Window
+        {
+            Title                 = title,
+            Width                 = 360,
+            Height                = 140,
+            CanResize             = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+
+        var okBtn = new Button { Content = "OK", MinWidth = 80, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        okBtn.Click += (_, _) => dialog.Close();
+
+        dialog.Content = new StackPanel
+        {
+            Margin   = new Avalonia.Thickness(16),
+            Spacing  = 12,
+            Children =
+            {
+                new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                okBtn
+            }
+        };
+
+        await dialog.ShowDialog(this);
+    }
+}
