@@ -1,5 +1,5 @@
 using System.Reactive;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace HeroscapeCardManager.Models;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace HeroscapeCardManager.Models;
 

@@ -1,7 +1,7 @@
 using System.Reactive;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace HeroscapeCardManager.Models;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reactive;
 using Avalonia.Media;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace HeroscapeCardManager.Models;
 

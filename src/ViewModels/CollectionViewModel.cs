@@ -14,7 +14,6 @@ using HeroscapeCardManager.Models;
 using HeroscapeCardManager.Services;
 using Microsoft.Data.Sqlite;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 
 namespace HeroscapeCardManager.ViewModels;
 

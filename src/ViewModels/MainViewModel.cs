@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using ReactiveUI;
-using ReactiveUI.Reactive;
-using ReactiveUI.Binding;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using HeroscapeCardManager.Models;

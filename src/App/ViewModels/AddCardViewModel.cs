@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 using Avalonia.Media.Imaging;
 using HeroscapeCardManager.Models;
 using HeroscapeCardManager.Services;

@@ -11,7 +11,7 @@ using HeroscapeCardManager.Services;
 using PDFtoImage;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace HeroscapeCardManager.ViewModels;
 

@@ -4,7 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace HeroscapeCardManager.Views;
 

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using HeroscapeCardManager.Models;
 using HeroscapeCardManager.Services;
 
