@@ -127,6 +127,7 @@ public class CollectionViewModel : ReactiveObject
     public string ActiveDatabaseLabel => DatabaseService.ActivePackageName == null
         ? "DB: My Collection"
         : $"Package: {DatabaseService.ActivePackageName}";
+    public string SaveButtonText => DatabaseService.HasSessionChanges ? "💾 Save *" : "💾 Save";
 
     // ----------------------------------------------------------------
     // Dialog delegates — wired by the Window
@@ -139,6 +140,7 @@ public class CollectionViewModel : ReactiveObject
 
     // Commands
     public ReactiveCommand<Unit, Unit> ToggleAllCommand { get; }
+    public ReactiveCommand<Unit, Unit> SaveCommand { get; }
     public ReactiveCommand<Unit, Unit> SaveAsCommand { get; }
     public ReactiveCommand<Unit, Unit> ReturnToMyDatabaseCommand { get; }
     public ReactiveCommand<Unit, Unit> ExportPackageCommand { get; }
@@ -151,6 +153,7 @@ public class CollectionViewModel : ReactiveObject
     public CollectionViewModel()
     {
         ToggleAllCommand = ReactiveCommand.Create(ToggleAll);
+        SaveCommand = ReactiveCommand.CreateFromTask(Save);
         SaveAsCommand = ReactiveCommand.CreateFromTask(SaveAs);
         ReturnToMyDatabaseCommand = ReactiveCommand.Create(ReturnToMyDatabase);
         ExportPackageCommand = ReactiveCommand.CreateFromTask(ExportPackage);
@@ -185,8 +188,8 @@ public class CollectionViewModel : ReactiveObject
                     Owned = !(r["owned"] is DBNull) && Convert.ToInt32(r["owned"]) == 1,
                     Quantity = r["quantity"] is DBNull ? 0 : Convert.ToInt32(r["quantity"]),
                     IsCustom = !(r["custom"] is DBNull) && Convert.ToInt32(r["custom"]) == 1,
-                    IsWishlist = !(r["wishlist"] is DBNull) && Convert.ToInt32(r["wishlist"]) == 1,
-                    WishlistQty = r["wishlist_qty"] is DBNull ? 0 : Convert.ToInt32(r["wishlist_qty"]),
+                    IsWishlist = WishlistStore.IsWishlisted(r["name"]?.ToString() ?? ""),
+                    WishlistQty = WishlistStore.GetQty(r["name"]?.ToString() ?? ""),
                     FiguresPerCard = r["figures_per_card"] is DBNull ? 1 : Convert.ToInt32(r["figures_per_card"])
                 });
             }
@@ -229,6 +232,8 @@ public class CollectionViewModel : ReactiveObject
         AllCardNames = new ObservableCollection<string>(
             _allCards.Select(c => c.Name).OrderBy(n => n));
         this.RaisePropertyChanged("ActiveDatabaseLabel");
+        this.RaisePropertyChanged(nameof(IsExternalDatabase));
+        this.RaisePropertyChanged(nameof(ExternalDatabaseBanner));
 
         ApplyFilters();
         UpdateStats();
@@ -258,6 +263,7 @@ public class CollectionViewModel : ReactiveObject
             {
                 if (_bulkUpdate) return; // bulk operation active — skip individual save
                 SaveQuantityToDb(card, qty);
+                this.RaisePropertyChanged(nameof(SaveButtonText));
             })
             .DisposeWith(_cardSubs);
 
@@ -277,6 +283,7 @@ public class CollectionViewModel : ReactiveObject
             {
                 if (_bulkUpdate) return; // bulk operation active — skip individual save
                 SaveFiguresPerCardToDb(card, fpc);
+                this.RaisePropertyChanged(nameof(SaveButtonText));
             })
             .DisposeWith(_cardSubs);
 
@@ -388,6 +395,7 @@ public class CollectionViewModel : ReactiveObject
         MissingCards = TotalCards - OwnedCards;
         CustomCards = _allCards.Count(c => c.IsCustom);
         ToggleAllLabel = _allCards.All(c => c.Owned) ? "Untick All" : "Tick All";
+        this.RaisePropertyChanged(nameof(SaveButtonText));
 
         if (TotalCards > 0)
         {
@@ -457,30 +465,13 @@ public class CollectionViewModel : ReactiveObject
 
     private void ToggleWishlist(CollectionCardItem card)
     {
-        card.IsWishlist = !card.IsWishlist;
-        try
-        {
-            using var conn = DatabaseService.GetConnection();
-            var cmd = new SqliteCommand("UPDATE cards SET wishlist=$w WHERE id=$id", conn);
-            cmd.Parameters.AddWithValue("$w", card.IsWishlist ? 1 : 0);
-            cmd.Parameters.AddWithValue("$id", card.Id);
-            cmd.ExecuteNonQuery();
-        }
-        catch { }
+        card.IsWishlist = !card.IsWishlist; // the IsWishlist subscription saves it to WishlistStore
         ApplyFilters();
     }
 
     private void SaveWishlistToDb(CollectionCardItem card, bool wish)
     {
-        try
-        {
-            using var conn = DatabaseService.GetConnection();
-            var cmd = new SqliteCommand("UPDATE cards SET wishlist=$w WHERE id=$id", conn);
-            cmd.Parameters.AddWithValue("$w", wish ? 1 : 0);
-            cmd.Parameters.AddWithValue("$id", card.Id);
-            cmd.ExecuteNonQuery();
-        }
-        catch { }
+        WishlistStore.Set(card.Name, wish, wish ? card.WishlistQty : 0);
 
         // Immediately re-filter if currently viewing wishlists so the card disappears
         if (GroupMode == "wishlist")
@@ -598,7 +589,8 @@ public class CollectionViewModel : ReactiveObject
 
             // Remove the local image file (if it exists) so the disk doesn't
             // accumulate orphan image files over time.
-            if (!string.IsNullOrEmpty(imageOnDisk) && File.Exists(imageOnDisk))
+            // (not while viewing an external database: its paths may name this collection's images)
+            if (!DatabaseService.IsExternalDatabase && !string.IsNullOrEmpty(imageOnDisk) && File.Exists(imageOnDisk))
             {
                 try { File.Delete(imageOnDisk); } catch { }
             }
@@ -618,8 +610,23 @@ public class CollectionViewModel : ReactiveObject
     }
 
     // ----------------------------------------------------------------
-    // Save As / file operations
+    // Save / Save As / file operations
     // ----------------------------------------------------------------
+    // Commits the session to the real database (with backups), as Save and Exit does, and starts a new session.
+    private async Task Save()
+    {
+        try
+        {
+            DatabaseService.CommitSession();
+            DatabaseService.InitialiseSession();
+        }
+        catch (Exception ex)
+        {
+            if (ShowMessage != null) await ShowMessage($"Save failed: {ex.Message}", "Error");
+        }
+        this.RaisePropertyChanged(nameof(SaveButtonText));
+    }
+
     private async Task SaveAs()
     {
         if (SaveFileAsync == null) return;
@@ -632,12 +639,7 @@ public class CollectionViewModel : ReactiveObject
             {
                 bool switchNow = await ConfirmAsync($"Saved to:\n{path}\n\nSwitch to this database now?", "Save As");
                 if (switchNow)
-                {
-                    DatabaseService.ActiveDbPath = path;
-                    this.RaisePropertyChanged(nameof(IsExternalDatabase));
-                    this.RaisePropertyChanged(nameof(ExternalDatabaseBanner));
-                    LoadCards();
-                }
+                    SwitchToExternalDatabase(path);
             }
         }
         catch (Exception ex)
@@ -653,6 +655,7 @@ public class CollectionViewModel : ReactiveObject
         this.RaisePropertyChanged(nameof(ExternalDatabaseBanner));
         this.RaisePropertyChanged(nameof(ActiveDatabaseLabel));
         LoadCards();
+        OnExternalDatabaseChanged?.Invoke();
     }
 
     public void SwitchToExternalDatabase(string path)
@@ -1042,13 +1045,39 @@ public class CollectionViewModel : ReactiveObject
 
         string? action = await ImportChoiceAsync(
             "What would you like to do?\n\n" +
+            "• View — open this database to look through it, without changing your collection\n" +
             "• Merge — add these cards and images into your current collection (keeps your existing cards)\n" +
             "• Replace — replace your entire collection with this one",
             "Import Database");
 
-        if (action == "cancel") return;
+        if (action is null or "cancel") return;
 
         bool isPackage = filePath.EndsWith(".hsmpkg", StringComparison.OrdinalIgnoreCase);
+
+        // ---- VIEW ---- (a package's heroscape.db goes to a temporary folder named after the package)
+        if (action == "view")
+        {
+            string viewPath = filePath;
+            try
+            {
+                if (isPackage)
+                {
+                    string viewDir = Path.Combine(Path.GetTempPath(), "heroscape_view_" + Guid.NewGuid().ToString("N"),
+                        Path.GetFileNameWithoutExtension(filePath));
+                    Directory.CreateDirectory(viewDir);
+                    viewPath = Path.Combine(viewDir, "heroscape.db");
+                    using var zip = ZipFile.OpenRead(filePath);
+                    (zip.GetEntry("heroscape.db") ?? throw new InvalidDataException("the package holds no heroscape.db"))
+                        .ExtractToFile(viewPath, true);
+                }
+                SwitchToExternalDatabase(viewPath);
+            }
+            catch (Exception ex)
+            {
+                if (ShowMessage != null) await ShowMessage("View failed: " + ex.Message, "Error");
+            }
+            return;
+        }
 
         // ---- MERGE ----
         if (action == "merge")

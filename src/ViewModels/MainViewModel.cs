@@ -243,6 +243,7 @@ namespace HeroscapeCardManager.ViewModels
         {
             ArmyCards.Clear();
             foreach (var c in cards) ArmyCards.Add(c);
+            RefreshArmyPoints();
         }
 
         // Bond editing
@@ -416,6 +417,10 @@ namespace HeroscapeCardManager.ViewModels
             _selectedType       = "All";
             _selectedSpecies    = "All";
             _selectedCost       = "All";
+            _filterClassic = _filterRenegade = _filterCustom = false;
+            this.RaisePropertyChanged(nameof(FilterClassic));
+            this.RaisePropertyChanged(nameof(FilterRenegade));
+            this.RaisePropertyChanged(nameof(FilterCustom));
             this.RaisePropertyChanged(nameof(SelectedAllegiance));
             this.RaisePropertyChanged(nameof(SelectedType));
             this.RaisePropertyChanged(nameof(SelectedSpecies));

@@ -58,7 +58,7 @@ public partial class AddCardView : Window
 
         return new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions("*,0"),
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             Margin = new Thickness(0, 2, 0, 0),
             Children = { text, removeBtn },
         };
@@ -89,7 +89,7 @@ public partial class AddCardView : Window
         await Task.Run(() =>
         {
             using var stream = File.OpenRead(pdfPath);
-            using var bitmap = Conversion.ToImage(stream, pageIndex, options: new RenderOptions { Dpi = 300 });
+            using var bitmap = Conversion.ToImage(stream, pageIndex, options: new PDFtoImage.RenderOptions { Dpi = 300 });
             using var file   = File.Create(outputPath);
             bitmap.Encode(file, SkiaSharp.SKEncodedImageFormat.Jpeg, 92);
         });

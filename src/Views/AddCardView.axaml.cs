@@ -35,7 +35,7 @@ namespace HeroscapeCardManager.Views
             Background = Hex("#FFFFFF");
             CanResize = true;
 
-            Resources.Add("IntStr", CreateIntStrConverter());
+            Resources.Add("IntStr", IntConverter);
             var intStr = (IValueConverter)Resources["IntStr"]!;
 
             AddStyles();
@@ -300,8 +300,8 @@ namespace HeroscapeCardManager.Views
             var preview = new Panel();
 
             var image = new Image { Stretch = Stretch.Uniform };
-            image.Bind(Image.SourceProperty, new Binding("CardImage"));
-            image.Bind(IsVisibleProperty, new Binding("HasImage"));
+            image.Bind(Image.SourceProperty, new Binding("CurrentCardImage"));
+            image.Bind(IsVisibleProperty, new Binding("HasCardImage"));
             preview.Children.Add(image);
 
             var noImage = new TextBlock
@@ -312,7 +312,7 @@ namespace HeroscapeCardManager.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            noImage.Bind(IsVisibleProperty, new Binding("!HasImage"));
+            noImage.Bind(IsVisibleProperty, new Binding("!HasCardImage"));
             preview.Children.Add(noImage);
 
             var previewBorder = new Border
@@ -335,7 +335,7 @@ namespace HeroscapeCardManager.Views
             crop.Classes.Add("toolbar-btn");
             crop.Name = "BtnCropImage";
             nameScope.Register("BtnCropImage", crop);
-            crop.Bind(IsEnabledProperty, new Binding("HasImage"));
+            crop.Bind(IsEnabledProperty, new Binding("HasCardImage"));
 
             var imageButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             imageButtons.Children.Add(browse);
@@ -480,13 +480,13 @@ namespace HeroscapeCardManager.Views
                 Margin = new Thickness(0, 2, 8, 0)
             };
             setName.Classes.Add("field");
-            setName.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("SetNames"));
+            setName.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("SetNameOptions"));
             setName.Bind(AutoCompleteBox.TextProperty, new Binding("SetName") { Mode = BindingMode.TwoWay });
             Grid.SetRow(setName, 1);
             Grid.SetColumn(setName, 2);
             firstRow.Children.Add(setName);
 
-            firstRow.Children.Add(Field("Type", 1, 3, 0));
+            firstRow.Children.Add(Field("UnitType", 1, 3, 0));
             content.Children.Add(firstRow);
 
             var secondRow = FourColumnGrid();
@@ -494,7 +494,7 @@ namespace HeroscapeCardManager.Views
             secondRow.Children.Add(Label("Species", 0, 1));
             secondRow.Children.Add(Label("Personality", 0, 2));
             secondRow.Children.Add(Label("Size", 0, 3));
-            secondRow.Children.Add(Field("Class", 1, 0, 8));
+            secondRow.Children.Add(Field("CardClass", 1, 0, 8));
             secondRow.Children.Add(Field("Species", 1, 1, 8));
             secondRow.Children.Add(Field("Personality", 1, 2, 8));
             secondRow.Children.Add(Field("Size", 1, 3, 0));
@@ -511,7 +511,7 @@ namespace HeroscapeCardManager.Views
             stats.Children.Add(StatBox("Move", "#287840", "Move", intStr));
             stats.Children.Add(StatBox("Range", "#64646E", "Range", intStr));
             stats.Children.Add(StatBox("Attack", "#BE281E", "Attack", intStr));
-            stats.Children.Add(StatBox("Defence", "#1E50A0", "Defense", intStr));
+            stats.Children.Add(StatBox("Defence", "#1E50A0", "Defence", intStr));
             content.Children.Add(stats);
 
             var renegade = new Grid
@@ -526,7 +526,7 @@ namespace HeroscapeCardManager.Views
 
             var renegadePoints = new TextBox { PlaceholderText = "—" };
             renegadePoints.Classes.Add("field");
-            renegadePoints.Bind(TextBox.TextProperty, new Binding("RenegadePoints") { Mode = BindingMode.TwoWay });
+            renegadePoints.Bind(TextBox.TextProperty, new Binding("RenegadePointsText") { Mode = BindingMode.TwoWay });
             Grid.SetColumn(renegadePoints, 1);
             renegade.Children.Add(renegadePoints);
 
@@ -600,21 +600,21 @@ namespace HeroscapeCardManager.Views
             search.Bind(TextBox.TextProperty, new Binding("BondSearchText") { Mode = BindingMode.TwoWay });
             content.Children.Add(search);
 
-            var searchResults = new ItemsControl { ItemTemplate = CreateBondSearchResultTemplate() };
+            var searchResults = new ItemsControl { ItemTemplate = AddBondTemplate };
             searchResults.Bind(ItemsControl.ItemsSourceProperty, new Binding("BondSearchResults"));
             searchResults.Bind(IsVisibleProperty, new Binding("BondSearchResults.Count"));
             content.Children.Add(searchResults);
 
-            var bonds = new ItemsControl { ItemTemplate = CreateBondTemplate() };
-            bonds.Bind(ItemsControl.ItemsSourceProperty, new Binding("Bonds"));
+            var bonds = new ItemsControl { ItemTemplate = BondRowTemplate };
+            bonds.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedBonds"));
             content.Children.Add(bonds);
 
-            content.Children.Add(EmptyHint("No bonds added.", "!Bonds.Count"));
+            content.Children.Add(EmptyHint("No bonds added.", "!SelectedBonds.Count"));
 
             var suggestions = new ItemsControl
             {
                 Margin = new Thickness(0, 12, 0, 0),
-                ItemTemplate = CreateBondSuggestionTemplate()
+                ItemTemplate = new FuncDataTemplate<Models.BondSuggestion>((_, _) => BuildBondPanel())
             };
             suggestions.Bind(ItemsControl.ItemsSourceProperty, new Binding("BondSuggestions"));
             suggestions.Bind(IsVisibleProperty, new Binding("BondSuggestions.Count"));
@@ -655,7 +655,7 @@ namespace HeroscapeCardManager.Views
             Grid.SetColumn(add, 1);
             header.Children.Add(add);
 
-            var abilities = new ItemsControl { ItemTemplate = CreateAbilityTemplate() };
+            var abilities = new ItemsControl { ItemTemplate = new FuncDataTemplate<Models.AbilityEditItem>((_, _) => BuildAbilityItem()) };
             abilities.Bind(ItemsControl.ItemsSourceProperty, new Binding("Abilities"));
 
             var content = new StackPanel { Spacing = 8 };

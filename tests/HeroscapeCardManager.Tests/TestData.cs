@@ -62,3 +62,25 @@ public static class TestData
         cmd.ExecuteNonQuery();
     }
 }
+
+/// <summary>Finding and clicking controls in headless windows.</summary>
+public static class Ui
+{
+    /// <summary>The first button whose name or text content is <paramref name="nameOrText"/>.</summary>
+    public static Avalonia.Controls.Button Button(Avalonia.Visual root, string nameOrText) =>
+        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(root).OfType<Avalonia.Controls.Button>()
+            .First(b => b.Name == nameOrText || b.Content as string == nameOrText);
+
+    public static void Click(Avalonia.Controls.Button button)
+    {
+        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent, button));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the button <paramref name="nameOrText"/> in the newest window that <paramref name="owner"/> opened.</summary>
+    public static void Answer(Avalonia.Controls.Window owner, string nameOrText)
+    {
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Click(Button(owner.OwnedWindows.Last(), nameOrText));
+    }
+}

@@ -22,9 +22,9 @@ public partial class CardDetailDialog : Window
     {
         base.OnLoaded(e);
 
-        FindControl<Button>("BtnClose").Click += (_, _) => Close();
-        FindControl<Button>("BtnPrev").Click += (_, _) => { DebugLog.Log("Popup: Prev clicked"); _vm.GoToPrevCard(); };
-        FindControl<Button>("BtnNext").Click += (_, _) => { DebugLog.Log("Popup: Next clicked"); _vm.GoToNextCard(); };
+        this.FindControl<Button>("BtnClose").Click += (_, _) => Close();
+        this.FindControl<Button>("BtnPrev").Click += (_, _) => { DebugLog.Log("Popup: Prev clicked"); _vm.GoToPrevCard(); };
+        this.FindControl<Button>("BtnNext").Click += (_, _) => { DebugLog.Log("Popup: Next clicked"); _vm.GoToNextCard(); };
 
         _vmHandler = (_, args) =>
         {
@@ -41,11 +41,11 @@ public partial class CardDetailDialog : Window
 
     private void RenderCard()
     {
-        FindControl<TextBlock>("TitleText").Text = _vm.CurrentCard?.Name ?? "";
+        this.FindControl<TextBlock>("TitleText").Text = _vm.CurrentCard?.Name ?? "";
 
         // Image
-        var img = FindControl<Image>("FullImage");
-        var noImg = FindControl<TextBlock>("NoImageText");
+        var img = this.FindControl<Image>("FullImage");
+        var noImg = this.FindControl<TextBlock>("NoImageText");
         var path = _vm.CurrentCard?.ImagePath ?? "";
         img.Source = null;
 
@@ -68,7 +68,7 @@ public partial class CardDetailDialog : Window
         }
 
         // Abilities
-        var panel = FindControl<StackPanel>("AbilitiesPanel");
+        var panel = this.FindControl<StackPanel>("AbilitiesPanel");
         panel.Children.Clear();
 
         panel.Children.Add(new TextBlock

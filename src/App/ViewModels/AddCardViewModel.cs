@@ -124,14 +124,21 @@ namespace HeroscapeCardManager.ViewModels
         public bool IsScanning
         {
             get => _isScanning;
-            set { this.RaiseAndSetIfChanged(ref _isScanning, value); this.RaisePropertyChanged(nameof(CanScan)); }
+            set { this.RaiseAndSetIfChanged(ref _isScanning, value); this.RaisePropertyChanged(nameof(CanScan)); IsBusy = value; }
         }
 
         public bool CanScan => HasCardImage && !IsScanning;
 
+        private bool _isBusy;
+        public bool IsBusy { get => _isBusy; set => this.RaiseAndSetIfChanged(ref _isBusy, value); }
+
+        private string _scanStatus = "";
+        public string ScanStatus { get => _scanStatus; set => this.RaiseAndSetIfChanged(ref _scanStatus, value); }
+
         // Collections
         public ObservableCollection<AbilityEditItem> Abilities { get; } = new();
         public ObservableCollection<string> SelectedBonds { get; } = new();
+        private readonly List<string> _originalBonds = new();
 
         private ObservableCollection<BondSuggestion> _bondSuggestions = new();
         public ObservableCollection<BondSuggestion> BondSuggestions
@@ -218,6 +225,7 @@ namespace HeroscapeCardManager.ViewModels
                     Abilities.Add(new AbilityEditItem { Name = a.Name, Description = a.Description });
                 foreach (var b in card.Bonded)
                     SelectedBonds.Add(b);
+                _originalBonds.AddRange(card.Bonded);
 
                 LoadImageFromPath(_imagePath);
             }
@@ -238,7 +246,7 @@ namespace HeroscapeCardManager.ViewModels
         void AddAbility()
         {
             var item = new AbilityEditItem();
-            item.RemoveCommand = ReactiveCommand.Create(() => Abilities.Remove(item));
+            item.RemoveCommand = ReactiveCommand.Create(() => { Abilities.Remove(item); });
             Abilities.Add(item);
         }
 
@@ -247,7 +255,7 @@ namespace HeroscapeCardManager.ViewModels
             foreach (var item in Abilities)
             {
                 var captured = item;
-                item.RemoveCommand = ReactiveCommand.Create(() => Abilities.Remove(captured));
+                item.RemoveCommand = ReactiveCommand.Create(() => { Abilities.Remove(captured); });
             }
         }
 
@@ -368,7 +376,7 @@ namespace HeroscapeCardManager.ViewModels
                 foreach (var a in r.Abilities)
                 {
                     var item = new AbilityEditItem { Name = a.Name, Description = a.Description };
-                    item.RemoveCommand = ReactiveCommand.Create(() => Abilities.Remove(item));
+                    item.RemoveCommand = ReactiveCommand.Create(() => { Abilities.Remove(item); });
                     Abilities.Add(item);
                 }
             }
@@ -385,6 +393,94 @@ namespace HeroscapeCardManager.ViewModels
                 var suggestions = BondResolutionService.ResolveBonds(r.Bonds, Name);
                 BondSuggestions = new System.Collections.ObjectModel.ObservableCollection<BondSuggestion>(suggestions);
             }
+        }
+
+        private async System.Threading.Tasks.Task Save()
+        {
+            var name = Name.Trim();
+            string? problem = name == "" ? "Please enter a card name."
+                : DatabaseService.CardNameExists(name, _editCardId) ? $"A card named '{name}' already exists." : null;
+            if (problem != null)
+            {
+                if (ShowMessage != null) await ShowMessage(problem, "Cannot Save");
+                return;
+            }
+
+            if (!DatabaseService.SetMetadataExists(SetName) && PromptNewSet != null)
+            {
+                var (saved, label, releaseDate, waveNumber, sortOrder) = await PromptNewSet(SetName.Trim());
+                if (saved) DatabaseService.AddSetMetadata(SetName, sortOrder, label, releaseDate, waveNumber);
+            }
+
+            var clash = ImagePath != _originalImagePath ? DatabaseService.FindImageNameClash(name, _editCardId) : null;
+            if (clash != null && ConfirmAsync != null && !await ConfirmAsync(
+                    $"The image will be stored as '{DatabaseService.PredictImageFileName(name, ImagePath)}', the same file name as the image of '{clash}', which it would replace.\n\nSave anyway?",
+                    "Image Name Clash"))
+                return;
+
+            IsBusy = true;
+            try
+            {
+                string storedImage = DatabaseService.ImportCardImage(ImagePath, name);
+                using var conn = DatabaseService.GetConnection();
+                int id = _editCardId;
+                if (!IsEditMode)
+                {
+                    var ins = new Microsoft.Data.Sqlite.SqliteCommand("INSERT INTO cards (name, uuid) VALUES ($n, $u); SELECT last_insert_rowid();", conn);
+                    ins.Parameters.AddWithValue("$n", name);
+                    ins.Parameters.AddWithValue("$u", Guid.NewGuid().ToString());
+                    id = Convert.ToInt32(ins.ExecuteScalar());
+                }
+
+                var upd = new Microsoft.Data.Sqlite.SqliteCommand(@"UPDATE cards SET name=$n, allegiance=$a, set_name=$s, type=$t,
+                    class=$c, species=$sp, personality=$p, size=$sz, cost=$cost, life=$l, move=$m, range=$r, attack=$at,
+                    defence=$d, renegade_points=$rp, publisher=$pub, custom=$cu, figures_per_card=$f, image_path=$img WHERE id=$id", conn);
+                foreach (var (key, value) in new (string, object?)[] {
+                    ("$n", name), ("$a", Allegiance.Trim()), ("$s", SetName.Trim()), ("$t", UnitType.Trim()), ("$c", CardClass.Trim()),
+                    ("$sp", Species.Trim()), ("$p", Personality.Trim()), ("$sz", Size.Trim()), ("$cost", Cost), ("$l", Life),
+                    ("$m", Move), ("$r", Range), ("$at", Attack), ("$d", Defence), ("$rp", _renegadePoints), ("$pub", Publisher),
+                    ("$cu", IsCustom ? 1 : 0), ("$f", FiguresPerCard), ("$img", storedImage), ("$id", id) })
+                    upd.Parameters.AddWithValue(key, value ?? DBNull.Value);
+                upd.ExecuteNonQuery();
+
+                var delAb = new Microsoft.Data.Sqlite.SqliteCommand("DELETE FROM abilities WHERE card_id=$id", conn);
+                delAb.Parameters.AddWithValue("$id", id);
+                delAb.ExecuteNonQuery();
+                int order = 0;
+                foreach (var a in Abilities.Where(a => !string.IsNullOrWhiteSpace(a.Name) || !string.IsNullOrWhiteSpace(a.Description)))
+                {
+                    var abCmd = new Microsoft.Data.Sqlite.SqliteCommand(
+                        "INSERT INTO abilities (card_id, order_num, name, description) VALUES ($id, $o, $n, $d)", conn);
+                    abCmd.Parameters.AddWithValue("$id", id);
+                    abCmd.Parameters.AddWithValue("$o", order++);
+                    abCmd.Parameters.AddWithValue("$n", a.Name.Trim());
+                    abCmd.Parameters.AddWithValue("$d", a.Description.Trim());
+                    abCmd.ExecuteNonQuery();
+                }
+
+                var bonds = SelectedBonds.Concat(BondSuggestions.SelectMany(s => s.Candidates).Where(c => c.Confirmed).Select(c => c.CardName));
+                foreach (var b in bonds.Distinct(StringComparer.OrdinalIgnoreCase).Except(_originalBonds, StringComparer.OrdinalIgnoreCase).ToList())
+                    DatabaseService.AddBond(name, b);
+                foreach (var b in _originalBonds.Except(SelectedBonds, StringComparer.OrdinalIgnoreCase).ToList())
+                    DatabaseService.RemoveBond(name, b);
+
+                DatabaseService.TouchCard(conn, id);
+                DatabaseService.LogChange(IsEditMode ? "edit" : "add", (IsEditMode ? "Card edited: " : "Card added: ") + name);
+            }
+            catch (Exception ex)
+            {
+                if (ShowMessage != null)
+                    await ShowMessage("Save failed: " + ex.Message, "Error");
+                return;
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+
+            LastSavedName = name;
+            OnSaved?.Invoke();
+            RequestClose?.Invoke();
         }
 
         private async System.Threading.Tasks.Task Delete()

@@ -154,7 +154,7 @@ public class ArmyViewModel : ReactiveObject, IDisposable
 
             var row = new ArmyRowItem(
                 rep, qty, hasBonds, _isEditMode,
-                removeFromArmy: () =>
+                onRemove: () =>
                 {
                     var first = _armyCards.FirstOrDefault(c =>
                         string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));

@@ -37,7 +37,7 @@ public partial class AddCardView : Window
 
         // Bond name with the number of matching cards
         var matchedRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        matchedRow.Bind(Visual.IsVisibleProperty, new Binding("HasBondCandidates"));
+        matchedRow.Bind(Visual.IsVisibleProperty, new Binding("Candidates.Count"));
         root.Children.Add(matchedRow);
 
         var matchedName = new TextBlock
@@ -46,7 +46,7 @@ public partial class AddCardView : Window
             FontSize = 11,
             Foreground = BondAccentBrush
         };
-        matchedName.Bind(TextBlock.TextProperty, new Binding("BondName"));
+        matchedName.Bind(TextBlock.TextProperty, new Binding("GroupLabel"));
         matchedRow.Children.Add(matchedName);
 
         matchedRow.Children.Add(new TextBlock
@@ -61,7 +61,7 @@ public partial class AddCardView : Window
             FontSize = 11,
             Foreground = BondAccentBrush
         };
-        matchedCount.Bind(TextBlock.TextProperty, new Binding("BondCandidates.Count"));
+        matchedCount.Bind(TextBlock.TextProperty, new Binding("Candidates.Count"));
         matchedRow.Children.Add(matchedCount);
 
         matchedRow.Children.Add(new TextBlock
@@ -78,13 +78,13 @@ public partial class AddCardView : Window
             FontSize = 11,
             Foreground = BondAccentBrush
         };
-        unmatchedName.Bind(Visual.IsVisibleProperty, new Binding("!HasBondCandidates"));
-        unmatchedName.Bind(TextBlock.TextProperty, new Binding("BondName"));
+        unmatchedName.Bind(Visual.IsVisibleProperty, new Binding("!Candidates.Count"));
+        unmatchedName.Bind(TextBlock.TextProperty, new Binding("GroupLabel"));
         root.Children.Add(unmatchedName);
 
         // Hint for a bond that could not be resolved
         var hintRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        hintRow.Bind(Visual.IsVisibleProperty, new Binding("IsBondUnmatched"));
+        hintRow.Bind(Visual.IsVisibleProperty, new Binding("Unresolved"));
         root.Children.Add(hintRow);
 
         hintRow.Children.Add(new TextBlock
@@ -101,7 +101,7 @@ public partial class AddCardView : Window
             FontSize = 10,
             FontStyle = FontStyle.Italic
         };
-        detectedName.Bind(TextBlock.TextProperty, new Binding("DetectedBondName"));
+        detectedName.Bind(TextBlock.TextProperty, new Binding("RawPhrase"));
         hintRow.Children.Add(detectedName);
 
         hintRow.Children.Add(new TextBlock
@@ -117,8 +117,8 @@ public partial class AddCardView : Window
         {
             ItemTemplate = new FuncDataTemplate<BondCandidate>((_, _) => BuildBondCandidateItem())
         };
-        candidates.Bind(Visual.IsVisibleProperty, new Binding("!IsBondUnmatched"));
-        candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding("BondCandidates"));
+        candidates.Bind(Visual.IsVisibleProperty, new Binding("!Unresolved"));
+        candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding("Candidates"));
         root.Children.Add(candidates);
 
         return border;
@@ -131,8 +131,8 @@ public partial class AddCardView : Window
             FontSize = 11,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
-        checkBox.Bind(ContentControl.ContentProperty, new Binding("DisplayName"));
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Confirmed") { Mode = BindingMode.TwoWay });
+        checkBox.Bind(ContentControl.ContentProperty, new Binding("CardName"));
         return checkBox;
     }
 }

@@ -40,7 +40,7 @@ public partial class AddCardView : Window
             FontSize = 13,
             Padding = new Thickness(4, 2, 4, 2)
         };
-        nameBox.Bind(TextBox.TextProperty, new Binding("Name", BindingMode.TwoWay));
+        nameBox.Bind(TextBox.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay });
         fields.Children.Add(nameBox);
 
         var descriptionBox = new TextBox
@@ -53,7 +53,7 @@ public partial class AddCardView : Window
             FontSize = 13,
             Padding = new Thickness(4)
         };
-        descriptionBox.Bind(TextBox.TextProperty, new Binding("Description", BindingMode.TwoWay));
+        descriptionBox.Bind(TextBox.TextProperty, new Binding("Description") { Mode = BindingMode.TwoWay });
         ScrollViewer.SetVerticalScrollBarVisibility(descriptionBox, ScrollBarVisibility.Disabled);
         ScrollViewer.SetHorizontalScrollBarVisibility(descriptionBox, ScrollBarVisibility.Disabled);
         fields.Children.Add(descriptionBox);

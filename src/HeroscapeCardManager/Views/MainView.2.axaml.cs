@@ -8,19 +8,15 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ReactiveUI;
-using HeroscapeCardManager.Data.Entities;
-using HeroscapeCardManager.Data.Models;
+using HeroscapeCardManager.Models;
 using HeroscapeCardManager.Services;
-using static HeroscapeCardManager.Services.CardImageService;
 
 namespace HeroscapeCardManager.Views;
 
 public partial class MainView : Window
 {
-    private enum CloseChoice { SaveExit, Discard, Cancel }
-
     // ── Army row ──────────────────────────────────────────────────────────────
-    private Border BuildArmyRow(Army? army, INameScope scope)
+    private Border BuildArmyRow(ArmyCardItem? army, INameScope scope)
     {
         var name = new TextBlock
         {
@@ -28,7 +24,7 @@ public partial class MainView : Window
             FontSize = 12
         };
         Grid.SetColumn(name, 0);
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var points = new TextBlock
         {
@@ -38,7 +34,7 @@ public partial class MainView : Window
             Margin = new Thickness(6, 0, 6, 0)
         };
         Grid.SetColumn(points, 1);
-        points.Bind(TextBlock.TextProperty, new Binding("PointValue") { StringFormat = "{0} pts" });
+        points.Bind(TextBlock.TextProperty, new Binding("DisplayCost") { StringFormat = "{0} pts" });
 
         var remove = new Button
         {
@@ -66,7 +62,7 @@ public partial class MainView : Window
 
     // ── Build army content ────────────────────────────────────────────────────
 
-    private StackPanel BuildArmyContent(Army army, INameScope scope)
+    private StackPanel BuildArmyContent(ArmyCardItem army, INameScope scope)
     {
         var title = new TextBlock
         {
@@ -75,7 +71,7 @@ public partial class MainView : Window
             TextWrapping = TextWrapping.Wrap,
             Foreground = new SolidColorBrush(Color.Parse("#FF1A1A1A"))
         };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var details = new TextBlock
         {
@@ -85,7 +81,7 @@ public partial class MainView : Window
             Margin = new Thickness(0, 4, 0, 0),
             LineHeight = 18
         };
-        details.Bind(TextBlock.TextProperty, new Binding("PointValue"));
+        details.Bind(TextBlock.TextProperty, new Binding("DisplayCost"));
 
         var panel = new StackPanel
         {

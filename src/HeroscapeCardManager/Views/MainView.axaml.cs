@@ -1,8 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using HeroscapeCardManager.Models;
 using HeroscapeCardManager.Services;
 using HeroscapeCardManager.ViewModels;
 using System;
@@ -20,6 +22,9 @@ public partial class MainView : Window
     public MainView()
     {
         InitializeComponent();
+        this.FindControl<ItemsControl>("BondList")!.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildBondRow());
+        this.FindControl<ItemsControl>("BondSuggestionList")!.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildBondSuggestion());
+        this.FindControl<ItemsControl>("ArmyList")!.ItemTemplate = new FuncDataTemplate<ArmyCardItem>((item, scope) => BuildArmyRow(item, scope));
     }
 
     protected override void OnOpened(EventArgs e)
@@ -114,9 +119,9 @@ public partial class MainView : Window
 
         string message = $"You have unsaved changes:\n\n{changeSummary}\n\nWhat would you like to do?";
 
-        CloseChoice result = await ShowThreeButtonDialog(message, "Unsaved Changes");
+        CloseChoice result = await ShowCloseDialog("Unsaved Changes", message);
 
-        if (result == CloseChoice.SaveAndClose)
+        if (result == CloseChoice.SaveExit)
         {
             DatabaseService.CommitSession();
             _confirmedClose = true;
@@ -154,64 +159,12 @@ public partial class MainView : Window
         // Wire modal error dialog
         Vm.ShowArmyError = msg => ShowMessageAsync(msg, "Cannot Add to Army");
 
-        // Hook ItemsControl item clicks.
-        HookItemsControlClicks();
+        // Bond ✕, bond suggestion and army ✕ buttons inside the item templates.
+        AddHandler(Button.ClickEvent, OnRemoveArmyClick, RoutingStrategies.Bubble);
 
         // Global keyboard navigation: ← / → step through the cards. Uses the
         // tunnel-on-this-view so it catches the event regardless of focus.
         AddHandler(KeyDownEvent, OnMainViewKeyDown, RoutingStrategies.Tunnel);
-    }
-
-    /// <summary>
-    /// Catches Click on any Button descendant; OnTemplatedButtonClick only
-    /// acts when the sender is one of the templated item buttons, whose
-    /// DataContext is then the CardEntry.
-    /// </summary>
-    private void HookItemsControlClicks()
-    {
-        AddHandler(Button.ClickEvent, OnTemplatedButtonClick, RoutingStrategies.Bubble);
-    }
-
-    private async void OnTemplatedButtonClick(object? sender, RoutedEventArgs e)
-    {
-        // Only intercept clicks from the templated title buttons / EditCard buttons.
-        if (e.Source is not Button btn) return;
-        // The templated button has no Name, which lets us tell it apart from
-        // named toolbar/nav buttons (BtnAddCard, BtnPrevCard, etc.).
-        if (!string.IsNullOrEmpty(btn.Name)) return;
-        if (btn.DataContext is not Heroscape.CardDb.CardEntry card) return;
-
-        await Vm.FocusSettledDelayAsync();
-
-        var claimType = btn.Parent is Control host ? host.Classes.ToString() : "";
-        if (claimType.Contains("BondUnclaim"))
-        {
-            Vm.UnclaimCommand.Execute(null);
-            return;
-        }
-
-        if (Vm.TryGetArmyCard(card.Name) != null)
-        {
-            Vm.NavigateToArmyCardCommand.Execute(card);
-            return;
-        }
-
-        // Claim — only meaningful for bond cards.
-        var isBond = btn.Parent is Control host2 && host2.Classes.ToString().Contains("BondClaim");
-        if (!isBond) return;
-
-        if (card.ArmyBondPartnerOverride is { } overridePartner
-            && Vm.HasArmyCard(overridePartner))
-        {
-            Vm.ClaimAtConfiguredBondPartnerCommand.Execute(card);
-            return;
-        }
-        var partners = Vm.ClaimableArmyPartners(card);
-        if (partners.Count == 0) return;
-        if (partners.Count == 1)
-            Vm.ClaimForPartnerCommand.Execute(new object[] { card, partners[0] });
-        else
-            Vm.ClaimOpenForCommand.Execute(card);
     }
 
     /// <summary>
@@ -351,90 +304,6 @@ public partial class MainView : Window
     // -----------------------------------------------------------------------
     // Custom dialog helpers
     // -----------------------------------------------------------------------
-    private enum CloseChoice { SaveAndClose, Discard, Cancel }
-
-    private async System.Threading.Tasks.Task<CloseChoice> ShowThreeButtonDialog(string message, string title)
-    {
-        var dialog = new Window
-        {
-            Title = title,
-            Width = 400, Height = 180,
-            CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner
-        };
-
-        var result = CloseChoice.Cancel;
-
-        var saveBtn    = new Button { Content = "Save & Close", MinWidth = 110, Margin = new Avalonia.Thickness(0, 0, 8, 0) };
-        var discardBtn = new Button { Content = "Discard",      MinWidth = 90,  Margin = new Avalonia.Thickness(0, 0, 8, 0) };
-        var cancelBtn  = new Button { Content = "Cancel",       MinWidth = 80  };
-
-        saveBtn.Click    += (_, _) => { result = CloseChoice.SaveAndClose; dialog.Close(); };
-        discardBtn.Click += (_, _) => { result = CloseChoice.Discard;      dialog.Close(); };
-        cancelBtn.Click  += (_, _) => { result = CloseChoice.Cancel;       dialog.Close(); };
-
-        var panel = new StackPanel
-        {
-            Margin  = new Avalonia.Thickness(16),
-            Spacing = 12,
-            Children =
-            {
-                new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-                new StackPanel
-                {
-                    Orientation         = Avalonia.Layout.Orientation.Horizontal,
-                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                    Spacing             = 0,
-                    Children            = { saveBtn, discardBtn, cancelBtn }
-                }
-            }
-        };
-
-        dialog.Content = panel;
-        await dialog.ShowDialog(this);
-        return result;
-    }
-
-    private async System.Threading.Tasks.Task<bool> ShowConfirmDialog(string message, string title)
-    {
-        var dialog = new Window
-        {
-            Title                 = title,
-            Width                 = 380,
-            Height                = 160,
-            CanResize             = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner
-        };
-
-        bool result = false;
-
-        var yesBtn = new Button { Content = "Yes", MinWidth = 80, Margin = new Avalonia.Thickness(0, 0, 8, 0) };
-        var noBtn  = new Button { Content = "No",  MinWidth = 80 };
-
-        yesBtn.Click += (_, _) => { result = true;  dialog.Close(); };
-        noBtn.Click  += (_, _) => { result = false; dialog.Close(); };
-
-        var panel = new StackPanel
-        {
-            Margin  = new Avalonia.Thickness(16),
-            Spacing = 12,
-            Children =
-            {
-                new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-                new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                    Children = { yesBtn, noBtn }
-                }
-            }
-        };
-
-        dialog.Content = panel;
-        await dialog.ShowDialog(this);
-        return result;
-    }
-
     private async System.Threading.Tasks.Task ShowMessageAsync(string message, string title)
     {
         var dialog = new Window

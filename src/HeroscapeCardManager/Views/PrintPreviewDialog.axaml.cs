@@ -23,12 +23,12 @@ public partial class PrintPreviewDialog : Window
     protected override async void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
-        FindControl<Button>("BtnPrint")!.Click += BtnPrint_Click;
-        FindControl<Button>("BtnSavePdf")!.Click += BtnSavePdf_Click;
-        FindControl<Button>("BtnCancel")!.Click += BtnCancel_Click;
-        FindControl<Button>("BtnZoomIn")!.Click += (_, _) => _vm.ZoomIn();
-        FindControl<Button>("BtnZoomOut")!.Click += (_, _) => _vm.ZoomOut();
-        FindControl<ScrollViewer>("PageScrollViewer")!.ScrollChanged += OnScrollChanged;
+        this.FindControl<Button>("BtnPrint")!.Click += BtnPrint_Click;
+        this.FindControl<Button>("BtnSavePdf")!.Click += BtnSavePdf_Click;
+        this.FindControl<Button>("BtnCancel")!.Click += BtnCancel_Click;
+        this.FindControl<Button>("BtnZoomIn")!.Click += (_, _) => _vm.ZoomIn();
+        this.FindControl<Button>("BtnZoomOut")!.Click += (_, _) => _vm.ZoomOut();
+        this.FindControl<ScrollViewer>("PageScrollViewer")!.ScrollChanged += OnScrollChanged;
         await LoadPagesAsync();
     }
 

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using HeroscapeCardManager.ViewModels;
 using HeroscapeCardManager.Models;
@@ -244,7 +245,7 @@ public partial class CollectionView : Window
     private static Window MakeDialog(string title, int w, int h) => new()
     {
         Title = title,
-        Width = w, Height = h,
+        Width = w, MinHeight = h, SizeToContent = SizeToContent.Height, // long messages (paths) grow the dialog
         WindowStartupLocation = WindowStartupLocation.CenterOwner,
         CanResize = false,
         Background = Avalonia.Media.Brushes.White

@@ -11,13 +11,6 @@ namespace HeroscapeCardManager.Views
 {
     public partial class AddCardView : Window
     {
-        private static Action<object?>? reloadCallback;
-
-        public AddCardView()
-        {
-            InitializeComponent();
-        }
-
         private AddCardViewModel Vm => (AddCardViewModel)DataContext!;
 
         protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
@@ -60,7 +53,7 @@ namespace HeroscapeCardManager.Views
 
             UpdateOwnKeyButtonVisibility();
 
-            AddHandler(Button.ClickEvent, OnTemplatedButtonClick, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
+            AddHandler(Button.ClickEvent, OnBondControlPointerPressed, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
 
             // Ensure stat input textboxes commit when Enter is pressed.
             AddHandler(Avalonia.Input.InputElement.KeyDownEvent, OnAnyKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
@@ -74,46 +67,6 @@ namespace HeroscapeCardManager.Views
                 // Clear focus on the top level (commits the two-way TextBox binding to the VM)
                 TopLevel.GetTopLevel(this)?.FocusManager?.Focus(null);
                 e.Handled = true;
-            }
-        }
-
-        private async void OnTemplatedButtonClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            // Only respond to the small top-right close buttons (they live in Border#PART_Border)
-            if (e.Source is Button btn && btn.Name == "PART_Border")
-            {
-                if (DataContext is not AddCardViewModel vm) return;
-
-                if (btn == CloseText2)
-                {
-                    try
-                    {
-                        vm.InsertText(2);   // synchronous DB + save
-                        if (reloadCallback != null)
-                        {
-                            reloadCallback(null);
-                        }
-                        Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-                else if (btn == CloseText1)
-                {
-                    try
-                    {
-                        vm.InsertText(1);
-                        if (reloadCallback != null)
-                        {
-                            reloadCallback(null);
-                        }
-                        Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
             }
         }
 
@@ -164,14 +117,17 @@ namespace HeroscapeCardManager.Views
             try
             {
                 Vm.IsScanning = true;
+                Vm.ScanStatus = $"Scanning the card with {provider}…";
                 var result = await OcrService.ScanWithAiAsync(Vm.ImagePath, provider, userKey);
                 if (result != null)
                     Vm.ApplyOcrResult(result);
+                Vm.ScanStatus = "Scan complete.";
                 if (Vm.ShowMessage != null)
                     await Vm.ShowMessage("Scan complete. Review the fields and adjust if needed before saving.", "Scan Complete");
             }
             catch (Exception ex)
             {
+                Vm.ScanStatus = "Scan failed.";
                 if (Vm.ShowMessage != null)
                     await Vm.ShowMessage("Scan failed: " + ex.Message, "Scan Error");
             }
@@ -336,24 +292,6 @@ namespace HeroscapeCardManager.Views
 
             await dialog.ShowDialog(this);
             return result;
-        }
-
-        private async Task ShowMessageAsync(string message, string title)
-        {
-            var okBtn   = new Button { Content = "OK", Width = 100, Height = 34 };
-            var buttons = new StackPanel
-            {
-                Orientation = Orientation.Horizontal,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                Children = { okBtn }
-            };
-
-            var dialog = MakeDialog(title);
-            dialog.Content = DialogContent(message, buttons);
-
-            okBtn.Click += (_, _) => dialog.Close();
-
-            await dialog.ShowDialog(this);
         }
 
         private static Window MakeDialog(string title) => new Window
