@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 namespace HeroscapeCardManager.Models;
 
@@ -11,7 +12,7 @@ public class ArmyConstraints
     public HeroCountMode HeroMode { get; set; } = HeroCountMode.AtMost;
     public List<string> Allegiances { get; set; } = new();
     public List<string> Species { get; set; } = new();
-    public List<string> ExcludedCardNames { get; set; } = new();
+    public ObservableCollection<string> ExcludedCardNames { get; set; } = new();
     public double PointsTolerance { get; set; } = 0.10;
     public List<string> SelectedSets { get; set; } = new();
     public bool AllowUnowned { get; set; } = false;

@@ -12,6 +12,7 @@ namespace HeroscapeCardManager.Services
     {
         public string Role { get; set; } = "user";
         public string Content { get; set; } = "";
+        public object? Parts { get; set; } // content parts (text + image) sent instead of Content
     }
 
     public static class AiChatService
@@ -27,32 +28,40 @@ namespace HeroscapeCardManager.Services
             if (string.IsNullOrWhiteSpace(model))
                 throw new InvalidOperationException("No model set. Enter a model id and Save first.");
 
-            if (provider == "claude")
-                return await SendAnthropicAsync(apiKey, model, systemPrompt, messages);
+            return await PostAsync(provider, apiKey, model, systemPrompt, messages);
+        }
 
-            return await SendOpenAiShapeAsync(provider, apiKey, model, systemPrompt, messages);
+        // The request itself; the card scan also comes here (its free and premium scans carry no key).
+        internal static Task<string> PostAsync(string provider, string? apiKey,
+            string model, string systemPrompt, List<ChatMessage> messages)
+        {
+            if (provider == "claude")
+                return SendAnthropicAsync(apiKey, model, systemPrompt, messages);
+
+            return SendOpenAiShapeAsync(provider, apiKey, model, systemPrompt, messages);
         }
 
         // Gemini + OpenAI share the chat-completions shape.
-        private static async Task<string> SendOpenAiShapeAsync(string provider, string apiKey,
+        private static async Task<string> SendOpenAiShapeAsync(string provider, string? apiKey,
             string model, string systemPrompt, List<ChatMessage> messages)
         {
-            string url = provider == "gemini"
+            string url = AppSettings.ServiceUrl(provider == "gemini"
                 ? "https://generativelanguage.googleapis.com/v1beta/openai/chat/completions"
-                : "https://api.openai.com/v1/chat/completions";
+                : "https://api.openai.com/v1/chat/completions");
 
             var msgList = new List<object>();
             if (!string.IsNullOrWhiteSpace(systemPrompt))
                 msgList.Add(new { role = "system", content = systemPrompt });
             foreach (var m in messages)
-                msgList.Add(new { role = m.Role, content = m.Content });
+                msgList.Add(new { role = m.Role, content = m.Parts ?? m.Content });
 
             var body = new { model = model, messages = msgList };
             string json = JsonSerializer.Serialize(body);
 
             using (var req = new HttpRequestMessage(HttpMethod.Post, url))
             {
-                req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + apiKey);
+                if (!string.IsNullOrEmpty(apiKey))
+                    req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + apiKey);
                 req.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 using (var resp = await Http.SendAsync(req))
@@ -74,23 +83,24 @@ namespace HeroscapeCardManager.Services
         }
 
         // ─── Anthropic native ───
-        private static async Task<string> SendAnthropicAsync(string apiKey, string model,
+        private static async Task<string> SendAnthropicAsync(string? apiKey, string model,
             string systemPrompt, List<ChatMessage> messages)
         {
             var msgList = new List<object>();
             foreach (var m in messages)
-                msgList.Add(new { role = m.Role, content = m.Content });
+                msgList.Add(new { role = m.Role, content = m.Parts ?? m.Content });
 
             object body = string.IsNullOrWhiteSpace(systemPrompt)
                 ? new { model = model, max_tokens = 16384, messages = msgList }
                 : (object)new { model = model, max_tokens = 16384, system = systemPrompt, messages = msgList };
 
             string json = JsonSerializer.Serialize(body);
-            string url = "https://api.anthropic.com/v1/messages";
+            string url = AppSettings.ServiceUrl("https://api.anthropic.com/v1/messages");
 
             using (var req = new HttpRequestMessage(HttpMethod.Post, url))
             {
-                req.Headers.TryAddWithoutValidation("x-api-key", apiKey);
+                if (!string.IsNullOrEmpty(apiKey))
+                    req.Headers.TryAddWithoutValidation("x-api-key", apiKey);
                 req.Headers.TryAddWithoutValidation("anthropic-version", "2023-06-01");
                 req.Content = new StringContent(json, Encoding.UTF8, "application/json");
 

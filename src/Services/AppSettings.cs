@@ -14,6 +14,9 @@ namespace HeroscapeCardManager.Services
         public string AiApiKey { get; set; } = "";
 
         public bool UseRenegadePoints { get; set; } = false;
+
+        // When set (e.g. "http://127.0.0.1:8765"), AI and update requests go here instead, same paths.
+        public string ServiceBaseUrl { get; set; } = "";
     }
 
     public static class AppSettings
@@ -47,6 +50,13 @@ namespace HeroscapeCardManager.Services
                 File.WriteAllText(SettingsPath, json);
             }
             catch { /* ignore */ }
+        }
+
+        // The URL a service request goes to: the provider's/update host's own, or the same path on ServiceBaseUrl.
+        public static string ServiceUrl(string url)
+        {
+            string baseUrl = Load().ServiceBaseUrl;
+            return string.IsNullOrWhiteSpace(baseUrl) ? url : baseUrl.TrimEnd('/') + new System.Uri(url).PathAndQuery;
         }
 
         public static bool HasUserKey()

@@ -28,17 +28,18 @@ public partial class ApiKeyDialog : Window
 
         this.FindControl<Button>("BtnSave")!.Click += (_, _) =>
         {
-            AppSettings.Save(new UserScanSettings
-            {
-                UserApiKey = txt.Text?.Trim() ?? "",
-                UserProvider = cmb.SelectedIndex == 1 ? "claude" : "gemini"
-            });
+            var st = AppSettings.Load();
+            st.UserApiKey = txt.Text?.Trim() ?? "";
+            st.UserProvider = cmb.SelectedIndex == 1 ? "claude" : "gemini";
+            AppSettings.Save(st);
             Close();
         };
 
         this.FindControl<Button>("BtnClear")!.Click += (_, _) =>
         {
-            AppSettings.Save(new UserScanSettings());
+            var st = AppSettings.Load();
+            st.UserApiKey = "";
+            AppSettings.Save(st);
             txt.Text = "";
             status.Text = "Key cleared.";
         };

@@ -23,7 +23,7 @@ public partial class AutoBuildView : Window
         base.OnLoaded(e);
         AddHandler(Avalonia.Controls.Button.ClickEvent, (s, ev) =>
         {
-            if (s is Avalonia.Controls.Button btn && btn.Name == "BtnRemoveExclude"
+            if (ev.Source is Avalonia.Controls.Button btn && btn.Name == "BtnRemoveExclude"
                 && btn.Tag is string token)
             {
                 Vm.RemoveExcludeCommand.Execute(token).Subscribe();

@@ -19,10 +19,12 @@ namespace QuestPDF.Infrastructure
         public virtual float Width(float w) => w;
         public virtual void Draw(SKCanvas canvas, float x, float y, float w, float h) => Child?.Draw(canvas, x, y, w, h);
 
+        // An empty slot passes its child's pieces on; every other element is one unbreakable piece.
         public virtual IEnumerable<Piece> Split(float w)
         {
+            if (GetType() == typeof(Element) && Child is not null) return Child.Split(w);
             float h = Measure(w);
-            yield return new Piece(h, (canvas, x, y) => Draw(canvas, x, y, w, h));
+            return [new Piece(h, (canvas, x, y) => Draw(canvas, x, y, w, h))];
         }
 
         protected static SKPaint Fill(string color) => new() { Color = SKColor.Parse(color), IsAntialias = true };

@@ -36,12 +36,12 @@ public sealed class AvaloniaScheduler : LocalScheduler
                 Dispatcher.UIThread.Post(() => { if (!inner.IsDisposed) inner.Disposable = action(this, state); });
             return inner;
         }
-        DispatcherTimer? timer = null;
+        IDisposable? timer = null;
         Dispatcher.UIThread.Post(() =>
         {
             if (inner.IsDisposed) return;
             timer = DispatcherTimer.RunOnce(() => { if (!inner.IsDisposed) inner.Disposable = action(this, state); }, delay);
         });
-        return new CompositeDisposable(inner, Disposable.Create(() => Dispatcher.UIThread.Post(() => timer?.Stop())));
+        return new CompositeDisposable(inner, Disposable.Create(() => Dispatcher.UIThread.Post(() => timer?.Dispose())));
     }
 }

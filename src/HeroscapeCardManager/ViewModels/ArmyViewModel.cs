@@ -125,6 +125,7 @@ public class ArmyViewModel : ReactiveObject, IDisposable
 
     public void Dispose()
     {
+        _armyCards.CollectionChanged -= OnArmyChanged;
         foreach (var b in _thumbnailCache.Values) b.Dispose();
         _thumbnailCache.Clear();
     }

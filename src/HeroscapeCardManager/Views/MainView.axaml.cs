@@ -157,7 +157,7 @@ public partial class MainView : Window
         cardImageBorder.PointerPressed += CardImage_PointerPressed;
 
         // Wire modal error dialog
-        Vm.ShowArmyError = msg => ShowMessageAsync(msg, "Cannot Add to Army");
+        Vm.ShowArmyError = msg => ShowMessageDialog("Cannot Add to Army", msg);
 
         // Bond ✕, bond suggestion and army ✕ buttons inside the item templates.
         AddHandler(Button.ClickEvent, OnRemoveArmyClick, RoutingStrategies.Bubble);

@@ -13,14 +13,14 @@ public partial class UpdateDialog : Window
     public UpdateDialog()
     {
         InitializeComponent();
-        FindControl<Button>("BtnClose")!.Click += (_, _) => Close();
+        this.FindControl<Button>("BtnClose")!.Click += (_, _) => Close();
         Opened += async (_, _) => await RunCheckAsync();
     }
 
     private async Task RunCheckAsync()
     {
-        var body   = FindControl<StackPanel>("BodyPanel")!;
-        var header = FindControl<TextBlock>("HeaderText")!;
+        var body   = this.FindControl<StackPanel>("BodyPanel")!;
+        var header = this.FindControl<TextBlock>("HeaderText")!;
         body.Children.Clear();
         header.Text = "Checking for updates...";
 

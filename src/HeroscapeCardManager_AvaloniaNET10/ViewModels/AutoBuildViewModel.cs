@@ -273,7 +273,7 @@ namespace HeroscapeCardManager.ViewModels
             Constraints.Species = SpeciesRows
                 .Where(r => r.IsSelected).Select(r => r.Label).ToList();
             Constraints.SetMode = SetModeChoice.StartsWith("Include", StringComparison.OrdinalIgnoreCase)
-                ? SetFilterMode.Include : SetFilterMode.Exclude;
+                ? SetFilterMode.IncludeOnlySelected : SetFilterMode.ExcludeSelected;
             Constraints.PublisherFilter = PublisherChoice switch
             {
                 "Classic only" => "Classic",
@@ -311,7 +311,7 @@ namespace HeroscapeCardManager.ViewModels
         private void RemoveExclude(string name)
         {
             var idx = Constraints.ExcludedCardNames
-                .FindIndex(x => x.Equals(name, StringComparison.OrdinalIgnoreCase));
+                .ToList().FindIndex(x => x.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (idx >= 0) Constraints.ExcludedCardNames.RemoveAt(idx);
         }
 
