@@ -1,3 +1,5 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -15,6 +17,14 @@ public class AutoBuildTests
     private static bool Shows(Window w, string text) =>
         w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsEffectivelyVisible);
 
+    /// <summary>A real click (Click event, then Command), as the automation peer performs it.</summary>
+    private static void Press(Window w, string nameOrText)
+    {
+        Dispatcher.UIThread.RunJobs();
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Ui.Button(w, nameOrText))).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
     [AvaloniaFact]
     public void AutoBuild_FromMainWindow_GeneratesExcludesExplainsFailureAndSendsToArmy()
     {
@@ -27,7 +37,7 @@ public class AutoBuildTests
         var main = new MainView { DataContext = new MainViewModel() };
         main.Show();
         Dispatcher.UIThread.RunJobs();
-        Ui.Click(Ui.Button(main, "BtnAutoBuild"));
+        Press(main, "BtnAutoBuild");
         var win = Assert.IsType<AutoBuildView>(Assert.Single(main.OwnedWindows));
         var vm = (AutoBuildViewModel)win.DataContext!;
         Dispatcher.UIThread.RunJobs();
@@ -44,22 +54,21 @@ public class AutoBuildTests
 
         // Excluding the bonded squad leaves no bonding pair; ✕ lifts the exclusion.
         vm.ExcludeSearchText = "Airborne Elite";
-        Ui.Click(Ui.Button(win, "Add"));
-        Dispatcher.UIThread.RunJobs();
-        Ui.Click(Ui.Button(win, "Generate Army"));
+        Press(win, "Add");
+        Press(win, "Generate Army");
         Assert.True(Shows(win, "Couldn't generate an army"));
         Assert.True(Shows(win, "Not enough hero+squad bonding pairs available within your filters."));
-        Ui.Click(Ui.Button(win, "BtnRemoveExclude"));
+        Press(win, "BtnRemoveExclude");
         Assert.Empty(vm.Constraints.ExcludedCardNames);
         Assert.DoesNotContain(win.GetVisualDescendants().OfType<Button>(), b => b.Name == "BtnRemoveExclude");
 
-        Ui.Click(Ui.Button(win, "Generate Army"));
+        Press(win, "Generate Army");
         Assert.True(vm.HasGeneratedArmy);
         Assert.Equal(new[] { "Airborne Elite", "Sgt. Drake" }, vm.GeneratedPreview.Select(c => c.Name).Order());
         Assert.True(Shows(win, "220 pts  ·  5 figures  ·  1 heroes (1 bonding)"));
         Assert.False(Shows(win, "Couldn't generate an army"));
 
-        Ui.Click(Ui.Button(win, "Send to Army Builder"));
+        Press(win, "Send to Army Builder");
         var mvm = (MainViewModel)main.DataContext!;
         Assert.Equal(2, mvm.ArmyCards.Count);
         Assert.Equal(220, mvm.PointsUsed);

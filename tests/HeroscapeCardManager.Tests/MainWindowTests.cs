@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -7,6 +8,8 @@ using HeroscapeCardManager.Services;
 using HeroscapeCardManager.ViewModels;
 using HeroscapeCardManager.Views;
 using Microsoft.Data.Sqlite;
+using System.Reactive.Linq;
+using Avalonia.VisualTree;
 
 namespace HeroscapeCardManager.Tests;
 

@@ -73,7 +73,9 @@ public static class Ui
 
     public static void Click(Avalonia.Controls.Button button)
     {
-        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent, button));
+        // Button.OnClick raises Click and runs the bound command, as a real click does.
+        typeof(Avalonia.Controls.Button).GetMethod("OnClick",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(button, null);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
 
