@@ -163,11 +163,11 @@ public class AddCardTests
         dialog.FindControl<ComboBox>("CmbPlaceAfter")!.SelectedIndex = 1;      // after Rise of the Valkyrie (0), before Wave 1 (1)
         Ui.Answer(win, "BtnSave");
 
+        Assert.Equal("Wave X", Card("Kato").SetName);
         using var conn = DatabaseService.GetConnection();
         using var r = new SqliteCommand("SELECT sort_order, label FROM set_metadata WHERE set_name='Wave X'", conn).ExecuteReader();
         Assert.True(r.Read());
         Assert.Equal((0.5, "Wave 99"), (r.GetDouble(0), r.GetString(1)));
-        Assert.Equal("Wave X", Card("Kato").SetName);
         main.Close();
     }
 

@@ -86,7 +86,8 @@ public class AiTests
     private static string TempImage()
     {
         string path = Path.Combine(DatabaseService.GetDataFolder(), "card.png");
-        File.WriteAllBytes(path, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+        using var img = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(8, 8);
+        SixLabors.ImageSharp.ImageExtensions.SaveAsPng(img, path);
         return path;
     }
 
@@ -96,11 +97,16 @@ public class AiTests
         TestData.FreshDataFolder();
         TestData.AddCard("Agent Carr", "Vydar");
         using var server = new StubHttp(_ => (200, StubHttp.OpenAi("```json\n" + CardJson + "\n```")));
-        var vm = new AddCardViewModel(null);
-        var win = new AddCardView { DataContext = vm };
-        win.Show();
+        var main = new MainView { DataContext = new MainViewModel() };
+        main.Show();
         Dispatcher.UIThread.RunJobs();
-        vm.ImagePath = TempImage();
+        Ui.Click(Ui.Button(main, "BtnAddCard"));
+        var win = main.OwnedWindows.OfType<AddCardView>().Single();
+        var vm = (AddCardViewModel)win.DataContext!;
+        string image = TempImage();
+        vm.OpenFileAsync = () => Task.FromResult<string?>(image);
+        Ui.Button(win, "Browse Image…").Command!.Execute(null);
+        Dispatcher.UIThread.RunJobs();
 
         Ui.Click(Ui.Button(win, "BtnScanFree"));
         await StubHttp.Until(() => vm.ScanStatus == "Scan complete.");
@@ -108,14 +114,14 @@ public class AiTests
         var seen = Assert.Single(server.Requests);
         Assert.Equal("/v1beta/openai/chat/completions", seen.Path);
         Assert.Null(seen.Headers["Authorization"]);             // the maker's key is not in this source
-        Assert.Contains("data:image/png;base64,iVBORw==", seen.Body);
+        Assert.Contains("data:image/png;base64,iVBORw0KGgo", seen.Body);
         Assert.Equal("Sgt. Drake Alexander", vm.Name);
         Assert.Equal(5, vm.Life);
         Assert.Equal("Thorian Speed", Assert.Single(vm.Abilities).Name);
         var named = vm.BondSuggestions.First(b => !b.IsCategory);
         Assert.Equal("Agent Carr", Assert.Single(named.Candidates).CardName);
         Assert.True(named.Candidates[0].Confirmed);
-        win.Close();
+        main.Close();
     }
 
     [AvaloniaFact]

@@ -158,6 +158,7 @@ public partial class MainView : Window
 
         // Wire modal error dialog
         Vm.ShowArmyError = msg => ShowMessageDialog("Cannot Add to Army", msg);
+        Vm.ReturnToMyDatabaseCommand.Subscribe(_ => _collectionWin?.ReloadCards());
 
         // Bond ✕, bond suggestion and army ✕ buttons inside the item templates.
         AddHandler(Button.ClickEvent, OnRemoveArmyClick, RoutingStrategies.Bubble);
@@ -249,6 +250,7 @@ public partial class MainView : Window
         };
 
         vm.OnExternalDatabaseChanged += () => Vm.NotifyDatabaseChanged();
+        vm.OnDataChanged = () => Vm.NotifyDatabaseChanged();
 
         win.Closed += (_, _) =>
         {
