@@ -271,7 +271,7 @@ public class ArmyTests
 
         string page = Assert.Single(PdfPages(file));
         Assert.Contains("My Heroscape Army", page);
-        Assert.Contains("2 cards  ·  180 / 500 pts", page);
+        Assert.Contains("2 cards · 180 / 500 pts", page);
         Assert.Contains("Syvarris", page);
         Assert.Contains("Bonds: Ne-Gok-Sa", page);
         Assert.Contains("Total: 180 pts used of 500 pts limit", page);
