@@ -294,6 +294,7 @@ namespace HeroscapeCardManager.ViewModels
             RemoveBondCommand = ReactiveCommand.Create<string>(RemoveBond);
             ReturnToMyDatabaseCommand = ReactiveCommand.Create(ReturnToMyDatabase);
             ClearFiltersCommand = ReactiveCommand.Create(ClearFilters);
+            ArmyCards.CollectionChanged += (_, _) => RefreshArmyPoints();   // the Army Builder edits this list too
 
             // Raise HasNoCardImage whenever HasCardImage changes
             this.WhenAnyValue(x => x.HasCardImage).Subscribe(_ => this.RaisePropertyChanged(nameof(HasNoCardImage)));

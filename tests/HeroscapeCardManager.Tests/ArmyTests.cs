@@ -66,7 +66,7 @@ public class ArmyTests
             message = dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
             Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == answer));
         }
-        await task;
+        await task.WaitAsync(TimeSpan.FromSeconds(30));
         return message;
     }
 
@@ -242,7 +242,7 @@ public class ArmyTests
         Assert.Equal([775.0, 775.0], preview.GetVisualDescendants().OfType<Image>().Select(i => i.Width));
 
         Click(preview.FindControl<Button>("BtnPrint")!);
-        await printing;
+        await printing.WaitAsync(TimeSpan.FromSeconds(30));
         string copy = await WaitFor(() => Directory.Exists(spool) ? Directory.GetFiles(spool, "*.pdf").FirstOrDefault() : null);
         var pages = PdfPages(copy);
         Assert.Equal(2, pages.Count);
@@ -250,8 +250,9 @@ public class ArmyTests
 
         printing = vm.PrintCommand.Execute().ToTask();
         preview = await WaitFor(() => win.OwnedWindows.OfType<PrintPreviewDialog>().FirstOrDefault());
+        await WaitFor(() => preview.IsLoaded ? preview : null);
         Click(preview.FindControl<Button>("BtnCancel")!);
-        await printing;
+        await printing.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.False(File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "heroscape_army_print.pdf")));
     }
 

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using ReactiveUI.Avalonia.Reactive;
 using HeroscapeCardManager.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
@@ -14,5 +15,6 @@ public static class TestApp
         AppBuilder.Configure<App>()
             .UseSkia()
             .WithInterFont()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .UseReactiveUI(_ => { });
 }
