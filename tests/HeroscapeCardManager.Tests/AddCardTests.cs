@@ -26,15 +26,6 @@ public class AddCardTests
         return (main, mainVm, win, (AddCardViewModel)win.DataContext!);
     }
 
-    private static string Text(Window dialog) =>
-        string.Join(" ", dialog.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
-
-    private static void Run(Avalonia.Controls.Button button)
-    {
-        button.Command!.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static string Image(string name, int w = 40, int h = 60)
     {
         string path = Path.Combine(Path.GetTempPath(), "hcm-tests", Guid.NewGuid().ToString("N") + name);
@@ -55,7 +46,7 @@ public class AddCardTests
 
         string image = Image(".png");
         vm.OpenFileAsync = () => Task.FromResult<string?>(image);
-        Run(Ui.Button(win, "Browse Image…"));
+        Ui.Click(Ui.Button(win, "Browse Image…"));
         Assert.True(vm.HasCardImage);
         Assert.True(Ui.Button(win, "BtnScanFree").IsEnabled);
 
@@ -65,15 +56,15 @@ public class AddCardTests
         stats[0].Text = "100";                                                   // Cost
         stats[5].Text = "3";                                                     // Defence
         vm.RenegadePointsText = "90";
-        Run(Ui.Button(win, "+ Add Ability"));
-        Run(Ui.Button(win, "+ Add Ability"));
+        Ui.Click(Ui.Button(win, "+ Add Ability"));
+        Ui.Click(Ui.Button(win, "+ Add Ability"));
         (vm.Abilities[0].Name, vm.Abilities[1].Name) = ("Double Attack", "Deadly Shot");
         vm.BondSearchText = "drake";
         Dispatcher.UIThread.RunJobs();
         Ui.Click(Ui.Button(win, "BtnAddBond"));
         Assert.Equal(new[] { "Drake Alexander" }, vm.SelectedBonds);
 
-        Run(Ui.Button(win, "Save Card"));
+        Ui.Click(Ui.Button(win, "Save Card"));
         Assert.False(win.IsVisible);
         Dispatcher.UIThread.RunJobs();
         var card = mainVm.CurrentCard!;
@@ -100,7 +91,7 @@ public class AddCardTests
 
         boxes.Where(t => t.Classes.Contains("stat-input")).ElementAt(1).Text = "6";
         vm.Abilities[0].Description = "Roll 5 attack dice.";
-        Run(Ui.Button(win, "Save Card"));
+        Ui.Click(Ui.Button(win, "Save Card"));
 
         var card = mainVm.CurrentCard!;
         Assert.Equal((id, "Agent Carr", 6, "Roll 5 attack dice."), (card.Id, card.Name, card.Life, card.Abilities.Single().Description));
@@ -118,11 +109,11 @@ public class AddCardTests
         var delete = Ui.Button(win, "Delete Card");
         Assert.True(delete.IsVisible);
 
-        Run(delete);
+        Ui.Click(delete);
         Ui.Answer(win, "No");
         Assert.Equal(2, DatabaseService.GetAllCards().Count);
 
-        Run(delete);
+        Ui.Click(delete);
         Ui.Answer(win, "Yes");
         Dispatcher.UIThread.RunJobs();
         Assert.False(win.IsVisible);
@@ -140,8 +131,8 @@ public class AddCardTests
         foreach (var (name, message) in new[] { ("  ", "Please enter a card name."), ("agent CARR", "A card named 'agent CARR' already exists.") })
         {
             vm.Name = name;
-            Run(Ui.Button(win, "Save Card"));
-            Assert.Contains(message, Text(win.OwnedWindows.Last()));
+            Ui.Click(Ui.Button(win, "Save Card"));
+            Assert.Contains(message, Ui.Texts(win.OwnedWindows.Last()));
             Ui.Answer(win, "OK");
             Assert.True(win.IsVisible);
         }
@@ -156,7 +147,7 @@ public class AddCardTests
         var (main, _, win, vm) = Open("BtnAddCard");
         vm.Name = "Kato";
         vm.SetName = "Wave X";
-        Run(Ui.Button(win, "Save Card"));
+        Ui.Click(Ui.Button(win, "Save Card"));
 
         var dialog = Assert.IsType<NewSetDialog>(win.OwnedWindows.Last());
         dialog.FindControl<TextBox>("TxtLabel")!.Text = "Wave 99";
@@ -186,9 +177,9 @@ public class AddCardTests
             new OcrBond { Kind = "named", CardName = "E", Raw = "Bonds with E" },
             new OcrBond { Kind = "named", CardName = "Zed", Raw = "Bonds with Zed" } } });
         Dispatcher.UIThread.RunJobs();
-        Assert.Contains("Bonds with Zed", Text(win));                           // unresolved hint
+        Assert.Contains("Bonds with Zed", Ui.Texts(win));                           // unresolved hint
         win.GetVisualDescendants().OfType<CheckBox>().Single(c => c.Content as string == "E").IsChecked = false;
-        Run(Ui.Button(win, "Save Card"));
+        Ui.Click(Ui.Button(win, "Save Card"));
 
         Assert.Equal(new[] { "C", "D" }, Card("A").Bonded.Order());
         Assert.Empty(Card("B").Bonded);
@@ -208,15 +199,15 @@ public class AddCardTests
             new SqliteCommand($"UPDATE cards SET image_path='{theirs}'", conn).ExecuteNonQuery();
         var (main, _, win, vm) = Open("BtnAddCard");
         vm.OpenFileAsync = () => Task.FromResult<string?>(Image(".png"));
-        Run(Ui.Button(win, "Browse Image…"));
+        Ui.Click(Ui.Button(win, "Browse Image…"));
         vm.Name = "Foo's";
 
-        Run(Ui.Button(win, "Save Card"));
-        Assert.Contains("'Foos.png', the same file name as the image of 'Foos'", Text(win.OwnedWindows.Last()));
+        Ui.Click(Ui.Button(win, "Save Card"));
+        Assert.Contains("'Foos.png', the same file name as the image of 'Foos'", Ui.Texts(win.OwnedWindows.Last()));
         Ui.Answer(win, "No");
         Assert.Single(DatabaseService.GetAllCards());
 
-        Run(Ui.Button(win, "Save Card"));
+        Ui.Click(Ui.Button(win, "Save Card"));
         Ui.Answer(win, "Yes");
         Assert.Equal(theirs, Card("Foo's").ImagePath);
         main.Close();

@@ -37,13 +37,11 @@ public class ArmyTests
             mainVm.NavigateToCardByName(name);
             mainVm.AddToArmyCommand.Execute().Subscribe();
         }
-        Click(main.FindControl<Button>("BtnArmy")!);
+        Ui.Click(main.FindControl<Button>("BtnArmy")!);
         var win = main.OwnedWindows.OfType<ArmyView>().Single();
         Dispatcher.UIThread.RunJobs();
         return (win, (ArmyViewModel)win.DataContext!);
     }
-
-    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static async Task<T> WaitFor<T>(Func<T?> find) where T : class
     {
@@ -64,7 +62,7 @@ public class ArmyTests
         {
             var dialog = await WaitFor(() => owner.OwnedWindows.FirstOrDefault(w => w.GetType() == typeof(Window)));
             message = dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
-            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == answer));
+            Ui.Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == answer));
         }
         await task.WaitAsync(TimeSpan.FromSeconds(30));
         return message;
@@ -236,12 +234,12 @@ public class ArmyTests
         var pvm = (PrintPreviewViewModel)preview.DataContext!;
         await WaitFor(() => pvm.Pages.Count == 2 ? pvm : null);
         Assert.Equal("Page 1 of 2", pvm.StatusText);
-        Click(preview.FindControl<Button>("BtnZoomIn")!);
+        Ui.Click(preview.FindControl<Button>("BtnZoomIn")!);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("125%", preview.FindControl<TextBlock>("ZoomLabel")!.Text);
         Assert.Equal([775.0, 775.0], preview.GetVisualDescendants().OfType<Image>().Select(i => i.Width));
 
-        Click(preview.FindControl<Button>("BtnPrint")!);
+        Ui.Click(preview.FindControl<Button>("BtnPrint")!);
         await printing.WaitAsync(TimeSpan.FromSeconds(30));
         string copy = await WaitFor(() => Directory.Exists(spool) ? Directory.GetFiles(spool, "*.pdf").FirstOrDefault() : null);
         var pages = PdfPages(copy);
@@ -251,7 +249,7 @@ public class ArmyTests
         printing = vm.PrintCommand.Execute().ToTask();
         preview = await WaitFor(() => win.OwnedWindows.OfType<PrintPreviewDialog>().FirstOrDefault());
         await WaitFor(() => preview.IsLoaded ? preview : null);
-        Click(preview.FindControl<Button>("BtnCancel")!);
+        Ui.Click(preview.FindControl<Button>("BtnCancel")!);
         await printing.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.False(File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "heroscape_army_print.pdf")));
     }

@@ -17,14 +17,6 @@ public class AutoBuildTests
     private static bool Shows(Window w, string text) =>
         w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsEffectivelyVisible);
 
-    /// <summary>A real click (Click event, then Command), as the automation peer performs it.</summary>
-    private static void Press(Window w, string nameOrText)
-    {
-        Dispatcher.UIThread.RunJobs();
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Ui.Button(w, nameOrText))).Invoke();
-        Dispatcher.UIThread.RunJobs();
-    }
-
     [AvaloniaFact]
     public void AutoBuild_FromMainWindow_GeneratesExcludesExplainsFailureAndSendsToArmy()
     {
@@ -37,7 +29,7 @@ public class AutoBuildTests
         var main = new MainView { DataContext = new MainViewModel() };
         main.Show();
         Dispatcher.UIThread.RunJobs();
-        Press(main, "BtnAutoBuild");
+        Ui.Click(Ui.Button(main, "BtnAutoBuild"));
         var win = Assert.IsType<AutoBuildView>(Assert.Single(main.OwnedWindows));
         var vm = (AutoBuildViewModel)win.DataContext!;
         Dispatcher.UIThread.RunJobs();
@@ -54,21 +46,21 @@ public class AutoBuildTests
 
         // Excluding the bonded squad leaves no bonding pair; ✕ lifts the exclusion.
         vm.ExcludeSearchText = "Airborne Elite";
-        Press(win, "Add");
-        Press(win, "Generate Army");
+        Ui.Click(Ui.Button(win, "Add"));
+        Ui.Click(Ui.Button(win, "Generate Army"));
         Assert.True(Shows(win, "Couldn't generate an army"));
         Assert.True(Shows(win, "Not enough hero+squad bonding pairs available within your filters."));
-        Press(win, "BtnRemoveExclude");
+        Ui.Click(Ui.Button(win, "BtnRemoveExclude"));
         Assert.Empty(vm.Constraints.ExcludedCardNames);
         Assert.DoesNotContain(win.GetVisualDescendants().OfType<Button>(), b => b.Name == "BtnRemoveExclude");
 
-        Press(win, "Generate Army");
+        Ui.Click(Ui.Button(win, "Generate Army"));
         Assert.True(vm.HasGeneratedArmy);
         Assert.Equal(new[] { "Airborne Elite", "Sgt. Drake" }, vm.GeneratedPreview.Select(c => c.Name).Order());
         Assert.True(Shows(win, "220 pts  ·  5 figures  ·  1 heroes (1 bonding)"));
         Assert.False(Shows(win, "Couldn't generate an army"));
 
-        Press(win, "Send to Army Builder");
+        Ui.Click(Ui.Button(win, "Send to Army Builder"));
         var mvm = (MainViewModel)main.DataContext!;
         Assert.Equal(2, mvm.ArmyCards.Count);
         Assert.Equal(220, mvm.PointsUsed);

@@ -27,7 +27,7 @@ public class CollectionTests
         var main = new MainView { DataContext = mainVm };
         main.Show();
         Dispatcher.UIThread.RunJobs();
-        Click(main, "BtnCollection");
+        Ui.Click(Ui.Button(main, "BtnCollection"));
         Dispatcher.UIThread.RunJobs();
         var win = (CollectionView)typeof(MainView).GetField("_collectionWin", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!;
         var vm = (CollectionViewModel)win.DataContext!;
@@ -52,9 +52,6 @@ public class CollectionTests
         new SqliteCommand(sql, conn).ExecuteNonQuery();
     }
 
-    private static void Click(Window win, string button) =>
-        win.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     private static CollectionCardItem Row(CollectionViewModel vm, string name) => vm.DisplayCards.First(c => c.Name == name);
 
     private static string TempFile(string ext) => Path.Combine(Path.GetTempPath(), "hcm-tests", Guid.NewGuid().ToString("N") + ext);
@@ -73,14 +70,14 @@ public class CollectionTests
 
         Assert.Equal((3, "1 (33%)", 2, 1), (vm.TotalCards, vm.OwnedDisplay, vm.MissingCards, vm.CustomCards));
 
-        Click(win, "BtnGroupSet");
+        Ui.Click(Ui.Button(win, "BtnGroupSet"));
         Assert.Contains("filter-active", win.FindControl<Button>("BtnGroupSet")!.Classes);
         Assert.Contains("filter-inactive", win.FindControl<Button>("BtnGroupAZ")!.Classes);
         Assert.Equal(["Rise of the Valkyrie  —  Master Set", "Agent Carr", "Raelin", "Utgar's Rage  —  Wave 2", "Taelord"],
             vm.DisplayCards.Select(c => c.IsGroupHeader ? c.GroupHeaderText : c.Name));
-        Click(win, "BtnFilterOwned");
+        Ui.Click(Ui.Button(win, "BtnFilterOwned"));
         Assert.Equal(["Agent Carr"], vm.DisplayCards.Where(c => !c.IsGroupHeader).Select(c => c.Name));
-        Click(win, "BtnFilterAll");
+        Ui.Click(Ui.Button(win, "BtnFilterAll"));
         vm.SearchText = "ae";
         Assert.Equal(["Raelin", "Taelord"], vm.DisplayCards.Where(c => !c.IsGroupHeader).Select(c => c.Name));
         vm.SearchText = "";

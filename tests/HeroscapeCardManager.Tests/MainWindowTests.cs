@@ -168,7 +168,7 @@ public class MainWindowTests
         Assert.Single(vm.ArmyCards);
         var refusal = Assert.Single(win.OwnedWindows);
         Assert.Contains("is a Unique Hero and is already in your army",
-            string.Join(" ", Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(refusal).OfType<TextBlock>().Select(t => t.Text)));
+            Ui.Texts(refusal));
         Ui.Answer(win, "OK");
 
         vm.UseRenegadePoints = true;

@@ -73,11 +73,16 @@ public static class Ui
 
     public static void Click(Avalonia.Controls.Button button)
     {
-        // Button.OnClick raises Click and runs the bound command, as a real click does.
-        typeof(Avalonia.Controls.Button).GetMethod("OnClick",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(button, null);
+        // As the automation peer clicks: the Click event, then the bound command (an enabled button only).
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        ((Avalonia.Automation.Provider.IInvokeProvider)Avalonia.Automation.Peers.ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>The visible texts of a window, one a line.</summary>
+    public static string Texts(Avalonia.Visual root) =>
+        string.Join("\n", Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(root)
+            .OfType<Avalonia.Controls.TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
 
     /// <summary>Clicks the button <paramref name="nameOrText"/> in the newest window that <paramref name="owner"/> opened.</summary>
     public static void Answer(Avalonia.Controls.Window owner, string nameOrText)

@@ -18,9 +18,6 @@ public class UpdateTests
         database = new { version = database, released = "2026-01-06", changelog = new[] { "New wave." }, download_url = "https://example.com/db.hsmpkg" },
     });
 
-    private static string Texts(Window w) =>
-        string.Join("\n", w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
-
     [AvaloniaFact]
     public async Task Dialog_ShowsTheProgramUpdateAndDownloadGivesTheHint()
     {
@@ -34,14 +31,14 @@ public class UpdateTests
 
         Assert.Equal("Update available", header.Text);
         Assert.Equal("/manifest.json", Assert.Single(server.Requests).Path);
-        string body = Texts(dlg);
+        string body = Ui.Texts(dlg);
         Assert.Contains($"You have: {ProgramVersion}     Available: 9.1.0     Released: 2026-01-05", body);
         Assert.Contains("• Faster scans.", body);
         Assert.DoesNotContain("Database update", body);
 
         Ui.Click(Ui.Button(dlg, "Download"));
         await StubHttp.Until(() => dlg.OwnedWindows.Count == 1);
-        Assert.Contains("run the installer", Texts(dlg.OwnedWindows[0]));
+        Assert.Contains("run the installer", Ui.Texts(dlg.OwnedWindows[0]));
         dlg.Close();
     }
 
@@ -89,7 +86,7 @@ public class UpdateTests
         var header = dlg.FindControl<TextBlock>("HeaderText")!;
         await StubHttp.Until(() => header.Text != "Checking for updates...");
         Assert.Equal("Couldn't check for updates", header.Text);
-        Assert.Contains("There was a problem reaching the update server", Texts(dlg));
+        Assert.Contains("There was a problem reaching the update server", Ui.Texts(dlg));
         r = await UpdateService.CheckForUpdatesAsync();
         Assert.Equal((false, false, null), (r.ProgramUpdateAvailable, r.DatabaseUpdateAvailable, r.Manifest));
         dlg.Close();
