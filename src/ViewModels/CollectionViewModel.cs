@@ -703,7 +703,7 @@ public class CollectionViewModel : ReactiveObject
             int move, int range,
             int attack, int defence, string type, string cardClass,
             string species, string personality, string size, string image,
-            bool owned, int quantity, bool custom, int? renegadePoints,
+            bool owned, int quantity, bool custom, int? renegadePoints, int? figuresPerCard,
             string uuid, string updatedAt)>();
         var incomingAbilities = new Dictionary<string, List<(string, string, int)>>(StringComparer.OrdinalIgnoreCase);
         var incomingBonds = new List<(string nameA, string nameB)>();
@@ -714,7 +714,7 @@ public class CollectionViewModel : ReactiveObject
             srcConn.Open();
 
             // PERF9: Detect optional columns once before the loop (not per-row)
-            bool srcHasUuid = false, srcHasUpdatedAt = false, srcHasRenegadePoints = false;
+            bool srcHasUuid = false, srcHasUpdatedAt = false, srcHasRenegadePoints = false, srcHasFiguresPerCard = false;
             try
             {
                 srcHasUuid = (long)(new SqliteCommand(
@@ -725,6 +725,9 @@ public class CollectionViewModel : ReactiveObject
                     .ExecuteScalar() ?? 0L) > 0;
                 srcHasRenegadePoints = (long)(new SqliteCommand(
                     "SELECT COUNT(*) FROM pragma_table_info('cards') WHERE name='renegade_points'", srcConn)
+                    .ExecuteScalar() ?? 0L) > 0;
+                srcHasFiguresPerCard = (long)(new SqliteCommand(
+                    "SELECT COUNT(*) FROM pragma_table_info('cards') WHERE name='figures_per_card'", srcConn)
                     .ExecuteScalar() ?? 0L) > 0;
             }
             catch { }
@@ -756,6 +759,8 @@ public class CollectionViewModel : ReactiveObject
                         !(r["custom"] is DBNull) && Convert.ToInt32(r["custom"]) == 1,
                         (srcHasRenegadePoints && !(r["renegade_points"] is DBNull))
                             ? Convert.ToInt32(r["renegade_points"]) : (int?)null,
+                        (srcHasFiguresPerCard && !(r["figures_per_card"] is DBNull))
+                            ? Convert.ToInt32(r["figures_per_card"]) : (int?)null,
                         srcHasUuid ? (r["uuid"]?.ToString() ?? "") : "",
                         srcHasUpdatedAt ? (r["updated_at"]?.ToString() ?? "") : ""));
                 }
@@ -843,12 +848,15 @@ public class CollectionViewModel : ReactiveObject
                     attack=$at, defence=$df, type=$ty, class=$cl, species=$sp,
                     personality=$pe, size=$sz"
                     + (card.renegadePoints != null ? ", renegade_points=$rp" : "")
+                    + (card.figuresPerCard != null ? ", figures_per_card=$fpc" : "")
                     + (writeUuid != "" ? ", uuid=$uuid" : "")
                     + (writeUpdatedAt != null ? ", updated_at=$ts" : "")
                     + (string.IsNullOrEmpty(resolvedImage) ? "" : ", image_path=$ip")
                     + " WHERE id=$cid", conn);
                 if (card.renegadePoints != null)
                     updCmd.Parameters.AddWithValue("$rp", card.renegadePoints.Value);
+                if (card.figuresPerCard != null)
+                    updCmd.Parameters.AddWithValue("$fpc", card.figuresPerCard.Value);
                 updCmd.Parameters.AddWithValue("$al", card.allegiance);
                 updCmd.Parameters.AddWithValue("$co", card.cost);
                 updCmd.Parameters.AddWithValue("$sn", card.setName);
@@ -903,10 +911,11 @@ public class CollectionViewModel : ReactiveObject
                 var insCmd = new SqliteCommand(
                     @"INSERT INTO cards
                       (name, allegiance, cost, set_name, life, move, range, attack, defence, 
-                       type, class, species, personality, size, image_path, owned, quantity, custom, renegade_points, uuid, updated_at)
+                       type, class, species, personality, size, image_path, owned, quantity, custom, renegade_points, figures_per_card, uuid, updated_at)
                       VALUES ($nm,$al,$co,$sn,$li,$mv,$rn,$at,$df,$ty,$cl,$sp,$pe,$sz,
-                              $ip,$ow,$qt,$cu,$rp,$uuid,$ts)", conn);
+                              $ip,$ow,$qt,$cu,$rp,$fpc,$uuid,$ts)", conn);
                 insCmd.Parameters.AddWithValue("$rp", (object?)card.renegadePoints ?? DBNull.Value);
+                insCmd.Parameters.AddWithValue("$fpc", card.figuresPerCard ?? 1);
                 insCmd.Parameters.AddWithValue("$nm", card.name);
                 insCmd.Parameters.AddWithValue("$al", card.allegiance);
                 insCmd.Parameters.AddWithValue("$co", card.cost);

@@ -223,7 +223,8 @@ public partial class AiAssistWindow : Window
             // Attach the collection context to the first message only - subsequent
             // messages reuse that same chat so there's no point re-sending it.
             var userContentForApi = input;
-            if (!_collectionAttached && _pendingCollection.Length > 0)
+            bool attachesCollection = !_collectionAttached && _pendingCollection.Length > 0;
+            if (attachesCollection)
             {
                 userContentForApi = _pendingCollection + "\n\n---\n\n" + input;
                 _collectionAttached = true;
@@ -248,7 +249,7 @@ public partial class AiAssistWindow : Window
                     AddStatusLine($"Failed: {ex.Message}", "#C62828");
                     // Roll back the message we just pushed so retry doesn't double up
                     if (_history.Count > 0) _history.RemoveAt(_history.Count - 1);
-                    _collectionAttached = false;
+                    if (attachesCollection) _collectionAttached = false;
                 }
             }
             finally
@@ -276,6 +277,8 @@ public partial class AiAssistWindow : Window
         var prevLoading = _loading;
         _loading = true;
         var items = BuildModelItems(s.AiProvider, false);
+        if (!string.IsNullOrWhiteSpace(s.AiModel) && !items.Exists(i => (i.Tag as string) == s.AiModel))
+            items.Add(new ComboBoxItem { Content = s.AiModel, Tag = s.AiModel });
         cmb.ItemsSource = items;
         cmb.SelectedItem = null;
         foreach (var item in items)

@@ -20,7 +20,7 @@ using Xunit;
 
 namespace HeroscapeCardManager.Tests;
 
-/// <summary>Jobs 11 (Army Builder) and 12 (Print / Save as PDF), opened from the main window's Army button.</summary>
+/// <summary>The Army Builder and its Print / Save as PDF, opened from the main window's Army button.</summary>
 public class ArmyTests
 {
     // ── Helpers ────────────────────────────────────────────────────────────────
@@ -43,16 +43,6 @@ public class ArmyTests
         return (win, (ArmyViewModel)win.DataContext!);
     }
 
-    private static async Task<T> WaitFor<T>(Func<T?> find) where T : class
-    {
-        for (int i = 0; i < 1000; i++)
-        {
-            if (find() is { } found) return found;
-            await Task.Delay(10);
-        }
-        throw new TimeoutException(typeof(T).Name);
-    }
-
     /// <summary>Runs a command, answers each message/confirm dialog it opens with the given button, returns the last message.</summary>
     private static async Task<string> Run(Window owner, ReactiveCommand<Unit, Unit> command, params string[] answers)
     {
@@ -60,18 +50,13 @@ public class ArmyTests
         string message = "";
         foreach (var answer in answers)
         {
-            var dialog = await WaitFor(() => owner.OwnedWindows.FirstOrDefault(w => w.GetType() == typeof(Window)));
-            message = dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
-            Ui.Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == answer));
+            Window? dialog = null;
+            await StubHttp.Until(() => (dialog = owner.OwnedWindows.FirstOrDefault(w => w.GetType() == typeof(Window))) != null);
+            message = dialog!.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
+            Ui.Click(dialog!.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == answer));
         }
         await task.WaitAsync(TimeSpan.FromSeconds(30));
         return message;
-    }
-
-    private static List<string?> Texts(Window w)
-    {
-        Dispatcher.UIThread.RunJobs();
-        return w.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
     }
 
     private static void SetImage(string card)
@@ -124,7 +109,7 @@ public class ArmyTests
     private static string StubsBin([CallerFilePath] string here = "") =>
         System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(here)!, "../../stubs/bin"));
 
-    // ── Job 11: Army Builder ───────────────────────────────────────────────────
+    // ── Army Builder ──────────────────────────────────────────────────────────
 
     [AvaloniaFact]
     public void Builder_ShowsGroupedRows_EditRemovesOneCopy_LimitAndRenegadeChangeSummary()
@@ -144,7 +129,7 @@ public class ArmyTests
         Assert.Equal(3, vm.Rows.Count);
         Assert.Equal((2, 100, 8, false), (marro.Quantity, marro.TotalPoints, marro.TotalFigures, marro.HasActiveBond));
         Assert.True(vm.Rows.Single(r => r.Name == "Agent Carr").HasThumbnail);
-        var texts = Texts(win);
+        var texts = Ui.Texts(win).Split('\n');
         Assert.Contains("Used: 280 pts  ·  Remaining: 220 pts  ·  4 cards", texts);
         Assert.Contains("Bonds with: Su-Bak-Na", texts);
         Assert.Contains("8", texts);
@@ -216,7 +201,7 @@ public class ArmyTests
             vm.Rows.Select(r => (r.Name, r.Quantity)).OrderBy(r => r.Name).ToList());
     }
 
-    // ── Job 12: Print / Save as PDF ────────────────────────────────────────────
+    // ── Print / Save as PDF ───────────────────────────────────────────────────
 
     [AvaloniaFact]
     public async Task Print_PreviewPagesZoomAndStatus_PrintSendsPdfToLpr_CancelDeletesTemp()
@@ -230,9 +215,10 @@ public class ArmyTests
         var (win, vm) = OpenArmy(names);
 
         var printing = vm.PrintCommand.Execute().ToTask();
-        var preview = await WaitFor(() => win.OwnedWindows.OfType<PrintPreviewDialog>().FirstOrDefault());
+        await StubHttp.Until(() => win.OwnedWindows.OfType<PrintPreviewDialog>().Any());
+        var preview = win.OwnedWindows.OfType<PrintPreviewDialog>().Single();
         var pvm = (PrintPreviewViewModel)preview.DataContext!;
-        await WaitFor(() => pvm.Pages.Count == 2 ? pvm : null);
+        await StubHttp.Until(() => pvm.Pages.Count == 2);
         Assert.Equal("Page 1 of 2", pvm.StatusText);
         Ui.Click(preview.FindControl<Button>("BtnZoomIn")!);
         Dispatcher.UIThread.RunJobs();
@@ -241,14 +227,14 @@ public class ArmyTests
 
         Ui.Click(preview.FindControl<Button>("BtnPrint")!);
         await printing.WaitAsync(TimeSpan.FromSeconds(30));
-        string copy = await WaitFor(() => Directory.Exists(spool) ? Directory.GetFiles(spool, "*.pdf").FirstOrDefault() : null);
-        var pages = PdfPages(copy);
+        await StubHttp.Until(() => Directory.Exists(spool) && Directory.GetFiles(spool, "*.pdf").Length > 0);
+        var pages = PdfPages(Directory.GetFiles(spool, "*.pdf").Single());
         Assert.Equal(2, pages.Count);
         Assert.All(names, n => Assert.Contains(pages, p => p.Contains(n)));
 
         printing = vm.PrintCommand.Execute().ToTask();
-        preview = await WaitFor(() => win.OwnedWindows.OfType<PrintPreviewDialog>().FirstOrDefault());
-        await WaitFor(() => preview.IsLoaded ? preview : null);
+        await StubHttp.Until(() => win.OwnedWindows.OfType<PrintPreviewDialog>().Any(p => p.IsLoaded));
+        preview = win.OwnedWindows.OfType<PrintPreviewDialog>().Single();
         Ui.Click(preview.FindControl<Button>("BtnCancel")!);
         await printing.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.False(File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "heroscape_army_print.pdf")));
@@ -283,7 +269,7 @@ public class ArmyTests
         var (win, vm) = OpenArmy();
 
         Assert.True(vm.IsArmyEmpty);
-        Assert.Contains("No cards added yet.", Texts(win));
+        Assert.Contains("No cards added yet.", Ui.Texts(win));
         Assert.Equal("Your army is empty — nothing to save.", await Run(win, vm.SaveCommand, "OK"));
         Assert.Equal("Your army is empty — nothing to print.", await Run(win, vm.PrintCommand, "OK"));
         Assert.Equal("Your army is empty — nothing to export.", await Run(win, vm.SavePdfCommand, "OK"));

@@ -105,6 +105,16 @@ public class AutoBuildTests
     }
 
     [Fact]
+    public void Generate_AtMostPlacesHeroesWhenSquadsFallShortOfThePoints()
+    {
+        SeedHeroesAndSquads();   // the fill takes each squad once: 400 pts
+        var army = ArmyGeneratorService.Generate(new ArmyConstraints { PointsTarget = 600, HeroMode = HeroCountMode.AtMost, HeroCount = 2 });
+
+        Assert.True(army.IsValid, army.Summary);
+        Assert.Equal((600, 2), (army.TotalPoints, army.HeroCount));
+    }
+
+    [Fact]
     public void Generate_ExplainsWhyNoArmyFits()
     {
         SeedHeroesAndSquads();

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace HeroscapeCardManager.Tests;
 
-/// <summary>My Collection (jobs 14-17): the window as the main window's My Collection button opens it.</summary>
+/// <summary>My Collection (edits, save, export and import): the window as the main window's My Collection button opens it.</summary>
 public class CollectionTests
 {
     private sealed record Opened(MainView Main, MainViewModel MainVm, CollectionView Win, CollectionViewModel Vm);
@@ -57,7 +57,7 @@ public class CollectionTests
     private static string TempFile(string ext) => Path.Combine(Path.GetTempPath(), "hcm-tests", Guid.NewGuid().ToString("N") + ext);
 
     [AvaloniaFact]
-    public async Task List_counts_grouping_edits_and_delete_reach_the_session_database()
+    public async Task List_CountsGroupingEditsAndDeleteReachTheSessionDatabase()
     {
         string folder = TestData.FreshDataFolder();
         TestData.AddCard("Agent Carr", allegiance: "Vydar", set: "Rise of the Valkyrie");
@@ -104,7 +104,7 @@ public class CollectionTests
     }
 
     [AvaloniaFact]
-    public async Task Save_commits_with_backup_and_Save_As_switches_to_the_copy_until_Return()
+    public async Task Save_CommitsWithBackup_SaveAsSwitchesToTheCopyUntilReturn()
     {
         TestData.FreshDataFolder();
         TestData.AddCard("Sgt. Drake Alexander", owned: false, quantity: 0);
@@ -129,7 +129,7 @@ public class CollectionTests
     }
 
     [AvaloniaFact]
-    public async Task Export_package_holds_the_saved_database_and_card_images()
+    public async Task ExportPackage_HoldsTheSavedDatabaseAndCardImages()
     {
         TestData.FreshDataFolder();
         TestData.AddCard("Syvarris");
@@ -143,13 +143,13 @@ public class CollectionTests
         Assert.Equal(["card_images/Syvarris.png", "heroscape.db"], zip.Entries.Select(e => e.FullName).Order());
     }
 
-    /// <summary>A package made from its own collection: Agent Carr (new stats, ability, image) and Krav Maga Agents, bonded.</summary>
+    /// <summary>A package made from its own collection: Agent Carr (new stats, ability, image) and the squad Krav Maga Agents, bonded.</summary>
     private static string MakePackage(out string dbFile)
     {
         TestData.FreshDataFolder();
         int carr = TestData.AddCard("Agent Carr", life: 9, owned: false, quantity: 0);
         TestData.AddAbility(carr, "Sword of Reckoning", "new text");
-        TestData.AddCard("Krav Maga Agents", owned: true, quantity: 3);
+        TestData.AddCard("Krav Maga Agents", type: "Common Squad", owned: true, quantity: 3, figures: 3);
         File.WriteAllBytes(Path.Combine(DatabaseService.GetImageFolder(), "Agent Carr.png"), [7]);
         Exec($"UPDATE cards SET image_path='{Path.Combine(DatabaseService.GetImageFolder(), "Agent Carr.png")}' WHERE name='Agent Carr'");
         DatabaseService.AddBond("Agent Carr", "Krav Maga Agents");
@@ -174,7 +174,7 @@ public class CollectionTests
     }
 
     [AvaloniaFact]
-    public async Task Import_package_cancel_view_and_merge()
+    public async Task ImportPackage_CancelViewAndMerge()
     {
         string pkg = MakePackage(out _);
         MyCollection();
@@ -201,12 +201,12 @@ public class CollectionTests
         Assert.Equal("Sword of Reckoning", Scalar(session, "SELECT a.name FROM abilities a JOIN cards c ON c.id=a.card_id WHERE c.name='Agent Carr'"));
         Assert.Equal(Path.Combine(DatabaseService.GetImageFolder(), "Agent Carr.png"),
             Scalar(session, "SELECT image_path FROM cards WHERE name='Agent Carr'"));
-        Assert.Equal(3L, Scalar(session, "SELECT quantity FROM cards WHERE name='Krav Maga Agents'"));
+        Assert.Equal((3, 3), (Row(o.Vm, "Krav Maga Agents").Quantity, Row(o.Vm, "Krav Maga Agents").FiguresPerCard));
         Assert.Equal(1L, Scalar(session, "SELECT COUNT(*) FROM bonding"));
     }
 
     [AvaloniaFact]
-    public async Task Import_replace_asks_first_then_swaps_the_collection_and_a_plain_db_imports_alike()
+    public async Task ImportReplace_AsksFirstThenSwapsTheCollection_APlainDbImportsAlike()
     {
         string pkg = MakePackage(out string db);
         MyCollection();
@@ -235,7 +235,7 @@ public class CollectionTests
     }
 
     [AvaloniaFact]
-    public async Task Wishlist_moves_out_of_the_cards_table_survives_a_restart_and_feeds_the_army_wishlist()
+    public async Task Wishlist_MovesOutOfTheCardsTable_SurvivesARestartAndFeedsTheArmyWishlist()
     {
         // A database from before the wishlist store: InitialiseSession moves its columns to wishlist.json and zeroes them.
         TestData.FreshDataFolder();

@@ -299,6 +299,7 @@ public static class ArmyGeneratorService
         var fillPool = new List<CardData>();
         fillPool.AddRange(squads.Where(s => !army.Contains(s)).OrderBy(_ => _rng.Next()));
         fillPool.AddRange(others.Where(o => !army.Contains(o)).OrderBy(_ => _rng.Next()));
+        fillPool.AddRange(heroes.Where(h => !army.Contains(h)).OrderBy(_ => _rng.Next()));
 
         foreach (var card in fillPool)
         {
