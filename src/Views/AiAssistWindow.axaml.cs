@@ -209,7 +209,7 @@ public partial class AiAssistWindow : Window
         async Task SendMessage()
         {
             var input = (inputBox.Text ?? "").Trim();
-            if (input.Length == 0) return;
+            if (input.Length == 0 || !sendBtn.IsEnabled) return;
             var settings = AppSettings.Load();
             if (string.IsNullOrWhiteSpace(settings.AiApiKey))
             {

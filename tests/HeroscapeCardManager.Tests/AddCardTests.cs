@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -49,6 +50,16 @@ public class AddCardTests
         Ui.Click(Ui.Button(win, "Browse Image…"));
         Assert.True(vm.HasCardImage);
         Assert.True(Ui.Button(win, "BtnScanFree").IsEnabled);
+
+        Ui.Click(Ui.Button(win, "BtnCropImage"));                               // a single click on the crop canvas keeps the whole image
+        var crop = Assert.IsType<CropDialog>(win.OwnedWindows.Last());
+        Dispatcher.UIThread.RunJobs();
+        var spot = Avalonia.VisualExtensions.TranslatePoint(crop.FindControl<Canvas>("CropCanvas")!, new Avalonia.Point(100, 100), crop)!.Value;
+        crop.MouseDown(spot, Avalonia.Input.MouseButton.Left);
+        crop.MouseUp(spot, Avalonia.Input.MouseButton.Left);
+        Ui.Answer(win, "BtnApply");
+        var size = SixLabors.ImageSharp.Image.Identify(image);
+        Assert.Equal((40, 60), (size.Width, size.Height));
 
         vm.Name = "Syvarris";
         vm.Allegiance = "Jandar";

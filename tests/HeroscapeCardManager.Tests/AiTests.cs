@@ -129,7 +129,8 @@ public class AiTests
     {
         TestData.FreshDataFolder();
         TestData.AddCard("Agent Carr", "Vydar");
-        using var server = new StubHttp(_ => (200, StubHttp.Claude("Take Agent Carr.")));
+        var replyHeld = new ManualResetEventSlim();
+        using var server = new StubHttp(_ => { replyHeld.Wait(TimeSpan.FromSeconds(5)); return (200, StubHttp.Claude("Take Agent Carr.")); });
         var s = AppSettings.Load();
         (s.AiProvider, s.AiModel, s.AiApiKey) = ("claude", "claude-haiku-4-5", "sk-test");
         AppSettings.Save(s);
@@ -138,9 +139,14 @@ public class AiTests
         Dispatcher.UIThread.RunJobs();
 
         Ui.Click(Ui.Button(win, "BtnChatNow"));
-        win.FindControl<TextBox>("TxtChatInput")!.Text = "Who should I take?";
+        var input = win.FindControl<TextBox>("TxtChatInput")!;
+        input.Text = "Who should I take?";
         Ui.Click(Ui.Button(win, "BtnChatSend"));
         var messages = win.FindControl<StackPanel>("ChatMessages")!;
+        input.Text = "And then?";                                               // Enter while the reply is awaited sends nothing
+        input.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        Assert.Equal(("And then?", 1), (input.Text, messages.Children.OfType<Border>().Count()));
+        replyHeld.Set();
         await StubHttp.Until(() => messages.Children.OfType<Border>().Count() == 2);
 
         Assert.Equal("Take Agent Carr.", ((TextBlock)((Border)messages.Children[1]).Child!).Text);

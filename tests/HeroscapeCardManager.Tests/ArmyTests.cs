@@ -178,6 +178,9 @@ public class ArmyTests
 
         File.WriteAllText(file, "not json");
         Assert.StartsWith("Failed to load army:", await Run(win, vm.LoadCommand, "OK"));
+
+        vm.OpenSaveFileAsync = () => Task.FromResult<string?>(System.IO.Path.Combine(file, "in-a-file.hsarmy"));
+        Assert.StartsWith("Failed to save army:", await Run(win, vm.SaveCommand, "OK"));
     }
 
     [AvaloniaFact]

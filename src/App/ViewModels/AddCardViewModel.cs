@@ -183,7 +183,7 @@ namespace HeroscapeCardManager.ViewModels
 
         public string? LastSavedName { get; private set; }
 
-        public Func<string, System.Threading.Tasks.Task<(bool confirmed, string slug, string setName, string baseSet, double score)>>? PromptNewSet { get; set; }
+        public Func<string, System.Threading.Tasks.Task<(bool saved, string label, string releaseDate, string waveNumber, double sortOrder)>>? PromptNewSet { get; set; }
 
         public ReactiveCommand<Unit, Unit> AddAbilityCommand { get; }
         public ReactiveCommand<string, Unit> AddBondCommand { get; }

@@ -229,8 +229,15 @@ public class ArmyViewModel : ReactiveObject, IDisposable
             }).ToList()
         };
         string json = JsonSerializer.Serialize(dto, new JsonSerializerOptions { WriteIndented = true });
-        await File.WriteAllTextAsync(path, json);
-        await ShowMessage("Army saved successfully.", "Save Army");
+        try
+        {
+            await File.WriteAllTextAsync(path, json);
+            await ShowMessage("Army saved successfully.", "Save Army");
+        }
+        catch (Exception ex)
+        {
+            await ShowMessage($"Failed to save army: {ex.Message}", "Save Error");
+        }
     }
 
     private async Task LoadArmyAsync()

@@ -196,7 +196,7 @@ public partial class CropDialog : Window
         if (!_isDragging) return;
         var pos = ClampToImageRect(e.GetPosition(_cropCanvas));
         if (_activeHandle != null) ResizeByHandle(pos);
-        else                       UpdateCropRect(_dragStart, pos);
+        else if (pos != _dragStart) UpdateCropRect(_dragStart, pos);
         _isDragging   = false;
         _activeHandle = null;
         e.Pointer.Capture(null);
