@@ -240,6 +240,7 @@ public partial class AiAssistWindow : Window
                     var reply = await AiChatService.SendAsync(
                         settings.AiProvider, settings.AiApiKey, settings.AiModel, SystemPrompt, _history);
                     this.FindControl<StackPanel>("ChatMessages")!.Children.Remove(thinking);
+                    if (_history.Count == 0) return;   // New chat cleared the history while this reply was awaited - drop it
                     _history.Add(new ChatMessage { Role = "assistant", Content = reply });
                     AddBubble(reply, false);
                 }

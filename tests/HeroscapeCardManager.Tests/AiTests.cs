@@ -155,6 +155,14 @@ public class AiTests
         Assert.Equal("sk-test", seen.Headers["x-api-key"]);
         Assert.Contains("Agent Carr | 50pts", seen.Body);
         Assert.Contains("Who should I take?", seen.Body);
+
+        replyHeld.Reset();
+        input.Text = "Who else?";
+        Ui.Click(Ui.Button(win, "BtnChatSend"));
+        Ui.Click(Ui.Button(win, "BtnNewChat"));                                 // a new chat while the reply is awaited drops that reply
+        replyHeld.Set();
+        await StubHttp.Until(() => Ui.Button(win, "BtnChatSend").IsEnabled);
+        Assert.Empty(messages.Children);
         win.Close();
     }
 
