@@ -145,23 +145,23 @@ public static class ArmyGeneratorService
 
         if (c.BondingHeroCount > 0)
         {
-            int deterministicBonds = 0;
+            int bondingPairs = 0;
             foreach (var hero in heroCards)
             {
-                bool hasDeterministicPartner = false;
+                bool hasSquadPartner = false;
                 foreach (var q in pool)
                 {
                     if (!IsSquad(q)) continue;
                     if (hero.Bonded.Contains(q.Name, StringComparer.OrdinalIgnoreCase) ||
                         q.Bonded.Contains(hero.Name, StringComparer.OrdinalIgnoreCase))
                     {
-                        hasDeterministicPartner = true;
+                        hasSquadPartner = true;
                         break;
                     }
                 }
-                if (hasDeterministicPartner) deterministicBonds++;
+                if (hasSquadPartner) bondingPairs++;
             }
-            if (deterministicBonds < c.BondingHeroCount)
+            if (bondingPairs < c.BondingHeroCount)
                 return $"Not enough hero+squad bonding pairs available within your filters.";
         }
 

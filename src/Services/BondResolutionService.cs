@@ -20,7 +20,7 @@ namespace HeroscapeCardManager.Services
 
                 if (bond.Kind.Equals("named", StringComparison.OrdinalIgnoreCase))
                 {
-                    ResolvNamedBond(bond, scannedCardName, suggestions);
+                    ResolveNamedBond(bond, scannedCardName, suggestions);
                 }
                 else if (bond.Kind.Equals("category", StringComparison.OrdinalIgnoreCase))
                 {
@@ -31,7 +31,7 @@ namespace HeroscapeCardManager.Services
             return suggestions;
         }
 
-        private static void ResolvNamedBond(OcrBond bond, string scannedCardName, List<Models.BondSuggestion> suggestions)
+        private static void ResolveNamedBond(OcrBond bond, string scannedCardName, List<Models.BondSuggestion> suggestions)
         {
             if (string.IsNullOrWhiteSpace(bond.CardName))
                 return;

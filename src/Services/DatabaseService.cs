@@ -512,11 +512,11 @@ namespace HeroscapeCardManager.Services
                 int outsideCount = Convert.ToInt32(outsideCmd.ExecuteScalar());
                 if (outsideCount > 0)
                 {
-                    var oc2 = new SqliteCommand(
+                    var outsideSelect = new SqliteCommand(
                         "SELECT id, image_path FROM cards WHERE image_path != '' AND image_path NOT LIKE $folder",
                         conn);
-                    oc2.Parameters.AddWithValue("$folder", imageFolder + "%");
-                    using var r2 = oc2.ExecuteReader();
+                    outsideSelect.Parameters.AddWithValue("$folder", imageFolder + "%");
+                    using var r2 = outsideSelect.ExecuteReader();
                     var outsideUpdates = new System.Collections.Generic.List<(int id, string path)>();
                     while (r2.Read())
                     {

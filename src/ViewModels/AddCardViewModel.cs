@@ -275,7 +275,7 @@ namespace HeroscapeCardManager.ViewModels
         {
             // Populate from the set-wave data so the user has a complete dropdown
             // even before they've saved anything locally. Also union in distinct
-            // values already present on the cards table — catches custom custom
+            // values already present on the cards table — catches custom
             // set names the user has typed in the past that aren't in the wave.
             var seen = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var name in SetWaveData.GetAllSetNames())
@@ -387,7 +387,7 @@ namespace HeroscapeCardManager.ViewModels
                     SelectedBonds.Add(part);
             }
 
-            // Resolve bond tree tokens (SquadBond/Bond/SetBond) against the DB
+            // Resolve the scanned bond phrases against the DB
             if (r.Bonds?.Count > 0)
             {
                 var suggestions = BondResolutionService.ResolveBonds(r.Bonds, Name);

@@ -567,13 +567,13 @@ public class CollectionViewModel : ReactiveObject
                 }
             }
 
-            var cmd1 = new SqliteCommand("DELETE FROM abilities WHERE card_id=$id", conn);
-            cmd1.Parameters.AddWithValue("$id", card.Id);
-            cmd1.ExecuteNonQuery();
+            var delAbCmd = new SqliteCommand("DELETE FROM abilities WHERE card_id=$id", conn);
+            delAbCmd.Parameters.AddWithValue("$id", card.Id);
+            delAbCmd.ExecuteNonQuery();
 
-            var cmd2 = new SqliteCommand("DELETE FROM cards WHERE id=$id", conn);
-            cmd2.Parameters.AddWithValue("$id", card.Id);
-            cmd2.ExecuteNonQuery();
+            var delCmd = new SqliteCommand("DELETE FROM cards WHERE id=$id", conn);
+            delCmd.Parameters.AddWithValue("$id", card.Id);
+            delCmd.ExecuteNonQuery();
 
             // Record a tombstone for the deleted card. Skip if we couldn't
             // resolve the uuid (legacy card without a uuid).
@@ -1017,19 +1017,19 @@ public class CollectionViewModel : ReactiveObject
             // This ensures pending changes are never baked into files that
             // other computers import or merge.
             string realDb = DatabaseService.RealDbPath;
-            string dbImportTempPath = Path.Combine(Path.GetTempPath(), "heroscape_export_temp.db");
-            File.Copy(realDb, dbImportTempPath, true);
+            string dbExportTempPath = Path.Combine(Path.GetTempPath(), "heroscape_export_temp.db");
+            File.Copy(realDb, dbExportTempPath, true);
 
             using (var zip = ZipFile.Open(outputPath, ZipArchiveMode.Create))
             {
-                zip.CreateEntryFromFile(dbImportTempPath, "heroscape.db");
+                zip.CreateEntryFromFile(dbExportTempPath, "heroscape.db");
 
                 string imgFolder = DatabaseService.GetImageFolder();
                 foreach (var imgFile in Directory.GetFiles(imgFolder))
                     zip.CreateEntryFromFile(imgFile, "card_images/" + Path.GetFileName(imgFile));
             }
 
-            File.Delete(dbImportTempPath);
+            File.Delete(dbExportTempPath);
 
             if (ShowMessage != null)
                 await ShowMessage(

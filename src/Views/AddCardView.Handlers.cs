@@ -53,7 +53,7 @@ namespace HeroscapeCardManager.Views
 
             UpdateOwnKeyButtonVisibility();
 
-            AddHandler(Button.ClickEvent, OnBondControlPointerPressed, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
+            AddHandler(Button.ClickEvent, OnBondButtonClick, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
 
             // Ensure stat input textboxes commit when Enter is pressed.
             AddHandler(Avalonia.Input.InputElement.KeyDownEvent, OnAnyKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);

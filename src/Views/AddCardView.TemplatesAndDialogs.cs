@@ -98,10 +98,10 @@ public partial class AddCardView : Window
     }
 
     // -----------------------------------------------------------------------
-    // OnBondControlPointerPressed
+    // OnBondButtonClick
     // -----------------------------------------------------------------------
 
-    private async void OnBondControlPointerPressed(
+    private async void OnBondButtonClick(
         object? sender, RoutedEventArgs e)
     {
         if (e.Source is not Button btn) return;

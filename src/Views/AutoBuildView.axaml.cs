@@ -24,9 +24,9 @@ public partial class AutoBuildView : Window
         AddHandler(Avalonia.Controls.Button.ClickEvent, (s, ev) =>
         {
             if (ev.Source is Avalonia.Controls.Button btn && btn.Name == "BtnRemoveExclude"
-                && btn.Tag is string token)
+                && btn.Tag is string cardName)
             {
-                Vm.RemoveExcludeCommand.Execute(token).Subscribe();
+                Vm.RemoveExcludeCommand.Execute(cardName).Subscribe();
                 ev.Handled = true;
             }
         }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: false);

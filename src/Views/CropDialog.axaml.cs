@@ -32,7 +32,7 @@ public partial class CropDialog : Window
     private int _imgPixelH;
     private double _fineRotate;
 
-    private const double HANDLE = 12;
+    private const double HandleSize = 12;
     public bool Saved { get; private set; }
 
     public CropDialog(string imagePath)
@@ -142,7 +142,7 @@ public partial class CropDialog : Window
         double top  = Canvas.GetTop(_cropRect);
         double w    = _cropRect.Width;
         double h    = _cropRect.Height;
-        double half = HANDLE / 2;
+        double half = HandleSize / 2;
 
         bool visible = w > 0 && h > 0;
         _handleTL.IsVisible = _handleTR.IsVisible =
@@ -217,17 +217,17 @@ public partial class CropDialog : Window
 
     private void ResizeByHandle(Point p)
     {
-        double ox = Canvas.GetLeft(_cropRect);
-        double oy = Canvas.GetTop(_cropRect);
-        double ow = ox + _cropRect.Width;
-        double oh = oy + _cropRect.Height;
+        double left   = Canvas.GetLeft(_cropRect);
+        double top    = Canvas.GetTop(_cropRect);
+        double right  = left + _cropRect.Width;
+        double bottom = top + _cropRect.Height;
 
         Point anchor = _activeHandle switch
         {
-            "TL" => new Point(ow, oh),
-            "TR" => new Point(ox, oh),
-            "BL" => new Point(ow, oy),
-            _    => new Point(ox, oy),
+            "TL" => new Point(right, bottom),
+            "TR" => new Point(left, bottom),
+            "BL" => new Point(right, top),
+            _    => new Point(left, top),
         };
         UpdateCropRect(anchor, p);
     }

@@ -48,7 +48,7 @@ public partial class MainView : Window
         remove.Bind(Control.TagProperty, new Binding());
         scope.Register("BtnRemoveArmy", remove);
 
-        var armies = new Border
+        var row = new Border
         {
             Child = new Grid
             {
@@ -56,8 +56,8 @@ public partial class MainView : Window
                 Children = { name, points, remove }
             }
         };
-        armies.Classes.Add("army-row");
-        return armies;
+        row.Classes.Add("army-row");
+        return row;
     }
 
     // ── Build army content ────────────────────────────────────────────────────

@@ -18,7 +18,7 @@ namespace HeroscapeCardManager.Views;
 
 public partial class MainView : Window
 {
-    private async void OnRemoveArmyClick(object? sender, RoutedEventArgs e)
+    private async void OnItemButtonClick(object? sender, RoutedEventArgs e)
     {
         if (e.Source is not Button btn) return;
 
@@ -37,8 +37,8 @@ public partial class MainView : Window
                 var bondCard = btn.Tag?.ToString();
                 if (bondCard != null && Vm.CurrentCard != null)
                 {
-                    var confirmed2 = await ShowConfirmDialog($"Add bond between {Vm.CurrentCard.Name} and {bondCard}?", "Add Bond");
-                    if (confirmed2)
+                    var addConfirmed = await ShowConfirmDialog($"Add bond between {Vm.CurrentCard.Name} and {bondCard}?", "Add Bond");
+                    if (addConfirmed)
                         Vm.AddBondCommand.Execute(bondCard).Subscribe();
                 }
                 break;

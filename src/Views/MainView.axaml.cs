@@ -161,7 +161,7 @@ public partial class MainView : Window
         Vm.ReturnToMyDatabaseCommand.Subscribe(_ => _collectionWin?.ReloadCards());
 
         // Bond ✕, bond suggestion and army ✕ buttons inside the item templates.
-        AddHandler(Button.ClickEvent, OnRemoveArmyClick, RoutingStrategies.Bubble);
+        AddHandler(Button.ClickEvent, OnItemButtonClick, RoutingStrategies.Bubble);
 
         // Global keyboard navigation: ← / → step through the cards. Uses the
         // tunnel-on-this-view so it catches the event regardless of focus.

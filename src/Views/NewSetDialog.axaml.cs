@@ -8,7 +8,7 @@ namespace HeroscapeCardManager.Views;
 
 public partial class NewSetDialog : Window
 {
-    private readonly List<(string Label, double SortOrder)> _sets;
+    private readonly List<(string Name, double SortOrder)> _sets;
     private readonly string _newSetName;
 
     public bool   Saved           { get; private set; }
@@ -33,7 +33,7 @@ public partial class NewSetDialog : Window
 
         var cmb = this.FindControl<ComboBox>("CmbPlaceAfter")!;
         var items = new List<string> { "(at the very beginning)" };
-        items.AddRange(_sets.Select(s => s.Label));
+        items.AddRange(_sets.Select(s => s.Name));
         cmb.ItemsSource = items;
         cmb.SelectedIndex = items.Count - 1; // default: after last existing set
 
