@@ -1039,8 +1039,7 @@ namespace HeroscapeCardManager.Services
                 }
 
                 string where = string.Join(" AND ", conditions);
-                string nameCol = "name";
-                string sql = $"SELECT DISTINCT {nameCol} FROM cards WHERE {where} ORDER BY {nameCol}";
+                string sql = $"SELECT DISTINCT name FROM cards WHERE {where} ORDER BY name";
 
                 cmd.CommandText = sql;
                 cmd.Connection  = conn;

@@ -253,10 +253,7 @@ namespace HeroscapeCardManager.ViewModels
         void WireAbilityCommands()
         {
             foreach (var item in Abilities)
-            {
-                var captured = item;
-                item.RemoveCommand = ReactiveCommand.Create(() => { Abilities.Remove(captured); });
-            }
+                item.RemoveCommand = ReactiveCommand.Create(() => { Abilities.Remove(item); });
         }
 
         void LoadAllCardNames()

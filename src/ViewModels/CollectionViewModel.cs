@@ -25,7 +25,7 @@ public class CollectionViewModel : ReactiveObject
     private readonly CompositeDisposable _cardSubs = new();
 
     // ---------------------------------------------------------------
-    // Bulk-update guard flag (C2)
+    // Bulk-update guard flag
     // Set to true while programmatically mutating card properties so
     // the per-card Observable subscriptions do NOT fire individual
     // 'UPDATE cards SET …' statements.  The caller is responsible for
@@ -231,7 +231,7 @@ public class CollectionViewModel : ReactiveObject
         // Populate names list
         AllCardNames = new ObservableCollection<string>(
             _allCards.Select(c => c.Name).OrderBy(n => n));
-        this.RaisePropertyChanged("ActiveDatabaseLabel");
+        this.RaisePropertyChanged(nameof(ActiveDatabaseLabel));
         this.RaisePropertyChanged(nameof(IsExternalDatabase));
         this.RaisePropertyChanged(nameof(ExternalDatabaseBanner));
 
@@ -287,11 +287,10 @@ public class CollectionViewModel : ReactiveObject
             })
             .DisposeWith(_cardSubs);
 
-        // Set per-card commands (captured variable avoids shared-param trap)
-        var capturedCard = card;
-        card.DeleteCommand = ReactiveCommand.CreateFromTask(() => DeleteCardAsync(capturedCard));
-        card.ToggleCustomCommand = ReactiveCommand.Create(() => ToggleCustom(capturedCard));
-        card.ToggleWishlistCommand = ReactiveCommand.Create(() => ToggleWishlist(capturedCard));
+        // Set per-card commands
+        card.DeleteCommand = ReactiveCommand.CreateFromTask(() => DeleteCardAsync(card));
+        card.ToggleCustomCommand = ReactiveCommand.Create(() => ToggleCustom(card));
+        card.ToggleWishlistCommand = ReactiveCommand.Create(() => ToggleWishlist(card));
     }
 
     // ----------------------------------------------------------------
@@ -343,14 +342,12 @@ public class CollectionViewModel : ReactiveObject
                         .ToList()
         };
 
-        var withGroupHeaders = sortedList;
-
         // Insert headers when grouping by set or allegiance
         if (GroupMode == "set" || GroupMode == "allegiance")
         {
             var newSorted = new List<CollectionCardItem>();
             string? lastGroup = null;
-            foreach (var card in withGroupHeaders)
+            foreach (var card in sortedList)
             {
                 string? group = GroupMode == "set" ? card.SetName : card.Allegiance;
                 if (group != lastGroup)
@@ -381,7 +378,7 @@ public class CollectionViewModel : ReactiveObject
         }
         else
         {
-            DisplayCards = withGroupHeaders;
+            DisplayCards = sortedList;
         }
     }
 
@@ -498,7 +495,7 @@ public class CollectionViewModel : ReactiveObject
     private void ToggleAll()
     {
         bool allOwned = !_allCards.All(c => c.Owned);
-        // Write all cards in one SQL UPDATE rather than N individual writes (C2/A4).
+        // Write all cards in one SQL UPDATE rather than N individual writes.
         try
         {
             using var conn = DatabaseService.GetConnection();
@@ -713,7 +710,7 @@ public class CollectionViewModel : ReactiveObject
         {
             srcConn.Open();
 
-            // PERF9: Detect optional columns once before the loop (not per-row)
+            // Detect optional columns once before the loop (not per-row)
             bool srcHasUuid = false, srcHasUpdatedAt = false, srcHasRenegadePoints = false, srcHasFiguresPerCard = false;
             try
             {
@@ -952,11 +949,9 @@ public class CollectionViewModel : ReactiveObject
         // Merge bonding relationships from source
         foreach (var bond in incomingBonds)
         {
-            string nameA = bond.nameA;
-            string nameB = bond.nameB;
             try
             {
-                DatabaseService.AddBond(nameA, nameB);
+                DatabaseService.AddBond(bond.nameA, bond.nameB);
                 bondsAdded++;
             }
             catch { } // silently skip if card missing or constraint error

@@ -139,8 +139,7 @@ namespace HeroscapeCardManager.Views
 
         private async System.Threading.Tasks.Task<string?> ShowImagePickerAsync()
         {
-            var storage = StorageProvider;
-            var files = await storage.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
             {
                 Title = "Select Card Image or PDF",
                 AllowMultiple = false,

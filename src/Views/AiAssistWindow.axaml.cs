@@ -289,7 +289,7 @@ public partial class AiAssistWindow : Window
         if (cmb.SelectedItem == null && items.Count > 0)
         {
             cmb.SelectedItem = items[0];
-            var selected = (items[0] as ComboBoxItem)?.Tag as string;
+            var selected = items[0].Tag as string;
             if (!string.IsNullOrWhiteSpace(selected) && selected != s.AiModel)
             {
                 // The saved model is not in this provider's list - persist the

@@ -69,8 +69,7 @@ namespace HeroscapeCardManager.Views
 
         private async Task<string?> OpenSaveFilePickerAsync()
         {
-            var sp = StorageProvider;
-            var file = await sp.SaveFilePickerAsync(new FilePickerSaveOptions
+            var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Save Army",
                 SuggestedFileName = "army.hsarmy",
@@ -88,8 +87,7 @@ namespace HeroscapeCardManager.Views
 
         private async Task<string?> OpenLoadFilePickerAsync()
         {
-            var sp = StorageProvider;
-            var files = await sp.OpenFilePickerAsync(new FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Load Army",
                 AllowMultiple = false,
@@ -106,8 +104,7 @@ namespace HeroscapeCardManager.Views
 
         private async Task<string?> OpenSavePdfPickerAsync()
         {
-            IStorageProvider sp = StorageProvider;
-            IStorageFile? pdfFile = await sp.SaveFilePickerAsync(new FilePickerSaveOptions
+            IStorageFile? pdfFile = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Save Army as PDF",
                 SuggestedFileName = "army.pdf",

@@ -83,7 +83,7 @@ public partial class MainView : Window
         };
         details.Bind(TextBlock.TextProperty, new Binding("DisplayCost"));
 
-        var panel = new StackPanel
+        return new StackPanel
         {
             Margin = new Thickness(0, 0, 0, 12),
             Children =
@@ -93,6 +93,5 @@ public partial class MainView : Window
                 new Separator { Margin = new Thickness(0, 10, 0, 0), Opacity = 0.4 }
             }
         };
-        return panel;
     }
 }

@@ -141,19 +141,19 @@ public partial class MainView : Window
         base.OnLoaded(e);
 
         // Toolbar buttons: direct Button.Click handlers.
-        ((Button)this.FindControl<Button>("BtnAddCard")!).Click      += BtnAddCard_Click;
-        ((Button)this.FindControl<Button>("BtnEditCard")!).Click     += BtnEditCard_Click;
-        ((Button)this.FindControl<Button>("BtnArmy")!).Click         += BtnArmy_Click;
-        ((Button)this.FindControl<Button>("BtnAutoBuild")!).Click    += BtnAutoBuild_Click;
-        ((Button)this.FindControl<Button>("BtnCollection")!).Click   += BtnCollection_Click;
-        ((Button)this.FindControl<Button>("BtnAiAssist")!).Click     += BtnAiAssist_Click;
-        ((Button)this.FindControl<Button>("BtnDonate")!).Click         += BtnDonate_Click;
-        ((Button)this.FindControl<Button>("BtnCheckUpdates")!).Click  += BtnCheckUpdates_Click;
-        ((Button)this.FindControl<Button>("BtnHelp")!).Click          += BtnHelp_Click;
-        ((Button)this.FindControl<Button>("BtnAdvancedBond")!).Click  += BtnAdvancedBond_Click;
+        this.FindControl<Button>("BtnAddCard")!.Click      += BtnAddCard_Click;
+        this.FindControl<Button>("BtnEditCard")!.Click     += BtnEditCard_Click;
+        this.FindControl<Button>("BtnArmy")!.Click         += BtnArmy_Click;
+        this.FindControl<Button>("BtnAutoBuild")!.Click    += BtnAutoBuild_Click;
+        this.FindControl<Button>("BtnCollection")!.Click   += BtnCollection_Click;
+        this.FindControl<Button>("BtnAiAssist")!.Click     += BtnAiAssist_Click;
+        this.FindControl<Button>("BtnDonate")!.Click         += BtnDonate_Click;
+        this.FindControl<Button>("BtnCheckUpdates")!.Click  += BtnCheckUpdates_Click;
+        this.FindControl<Button>("BtnHelp")!.Click          += BtnHelp_Click;
+        this.FindControl<Button>("BtnAdvancedBond")!.Click  += BtnAdvancedBond_Click;
 
         // Card image double-click → open detail dialog
-        var cardImageBorder = (Border)this.FindControl<Border>("CardImageBorder")!;
+        var cardImageBorder = this.FindControl<Border>("CardImageBorder")!;
         cardImageBorder.PointerPressed += CardImage_PointerPressed;
 
         // Wire modal error dialog
