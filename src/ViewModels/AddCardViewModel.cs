@@ -168,7 +168,7 @@ namespace HeroscapeCardManager.ViewModels
             set
             {
                 this.RaiseAndSetIfChanged(ref _bondSearchText, value);
-                UpdateBondSuggestions(value);
+                UpdateBondSearchResults(value);
             }
         }
 
@@ -283,7 +283,7 @@ namespace HeroscapeCardManager.ViewModels
             SetNameOptions = new ObservableCollection<string>(seen);
         }
 
-        void UpdateBondSuggestions(string text)
+        void UpdateBondSearchResults(string text)
         {
             if (string.IsNullOrWhiteSpace(text))
             {

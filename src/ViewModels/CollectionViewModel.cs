@@ -272,7 +272,7 @@ public class CollectionViewModel : ReactiveObject
             .Subscribe(w =>
             {
                 if (_bulkUpdate) return; // bulk operation active — skip individual save
-                SaveWishlistToDb(card, w);
+                SaveWishlist(card, w);
             })
             .DisposeWith(_cardSubs);
 
@@ -466,7 +466,7 @@ public class CollectionViewModel : ReactiveObject
         ApplyFilters();
     }
 
-    private void SaveWishlistToDb(CollectionCardItem card, bool wish)
+    private void SaveWishlist(CollectionCardItem card, bool wish)
     {
         WishlistStore.Set(card.Name, wish, wish ? card.WishlistQty : 0);
 
