@@ -134,7 +134,7 @@ public class AddCardTests
     }
 
     [AvaloniaFact]
-    public void Save_RefusesEmptyAndDuplicateNamesWithAMessage()
+    public async Task Save_RefusesEmptyAndDuplicateNamesWithAMessage()
     {
         TestData.FreshDataFolder();
         TestData.AddCard("Agent Carr");
@@ -142,6 +142,7 @@ public class AddCardTests
         foreach (var (name, message) in new[] { ("  ", "Please enter a card name."), ("agent CARR", "A card named 'agent CARR' already exists.") })
         {
             vm.Name = name;
+            await StubHttp.Until(() => Ui.Button(win, "Save Card").IsEffectivelyEnabled);   // the last Save has finished
             Ui.Click(Ui.Button(win, "Save Card"));
             Assert.Contains(message, Ui.Texts(win.OwnedWindows.Last()));
             Ui.Answer(win, "OK");
