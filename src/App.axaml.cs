@@ -27,8 +27,9 @@ public partial class App : Application
                 {
                     using var zip = System.IO.Compression.ZipFile.OpenRead(pkgPath);
 
-                    // Extract DB
-                    string dbPath = System.IO.Path.Combine(DatabaseService.GetDataFolder(), "heroscape.db");
+                    // Extract DB (beside the real one until the whole restore has worked)
+                    string realDbPath = System.IO.Path.Combine(DatabaseService.GetDataFolder(), "heroscape.db");
+                    string dbPath = realDbPath + ".restore";
                     var dbEntry = zip.GetEntry("heroscape.db");
                     dbEntry?.ExtractToFile(dbPath, overwrite: true);
 
@@ -66,10 +67,12 @@ public partial class App : Application
                         upd.ExecuteNonQuery();
                     }
 
+                    conn.Close();
+                    System.IO.File.Move(dbPath, realDbPath, overwrite: true);
                     DatabaseService.ActivePackageName = pkgName;
                     Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 }
-                catch { }
+                catch (System.Exception ex) { DebugLog.Log($"Restoring the last package failed: {ex.Message}"); }
             }
             DatabaseService.InitialiseSession();
             FileAssociations.RegisterWindowsAssociations();

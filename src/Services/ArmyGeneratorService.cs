@@ -297,9 +297,9 @@ public static class ArmyGeneratorService
         }
 
         var fillPool = new List<CardData>();
-        fillPool.AddRange(squads.Where(s => !army.Contains(s)).OrderBy(_ => _rng.Next()));
-        fillPool.AddRange(others.Where(o => !army.Contains(o)).OrderBy(_ => _rng.Next()));
-        fillPool.AddRange(heroes.Where(h => !army.Contains(h)).OrderBy(_ => _rng.Next()));
+        fillPool.AddRange(squads.SelectMany(s => Enumerable.Repeat(s, CopyLimitFor(s))).OrderBy(_ => _rng.Next()));
+        fillPool.AddRange(others.SelectMany(o => Enumerable.Repeat(o, CopyLimitFor(o))).OrderBy(_ => _rng.Next()));
+        fillPool.AddRange(heroes.SelectMany(h => Enumerable.Repeat(h, CopyLimitFor(h))).OrderBy(_ => _rng.Next()));
 
         foreach (var card in fillPool)
         {
@@ -307,7 +307,7 @@ public static class ArmyGeneratorService
             if (c.HeroMode == HeroCountMode.AtMost && IsHero(card) && heroCount >= c.HeroCount) continue;
             if (c.HeroMode == HeroCountMode.Exactly && IsHero(card) && heroCount >= c.HeroCount) continue;
 
-            int limit = CopyLimitFor(card);
+            int limit = IsUnique(card) ? 1 : CopyLimitFor(card);
             if (!cardCopies.TryGetValue(card.Id, out var cp)) cp = 0;
             if (cp >= limit) continue;
 

@@ -365,7 +365,7 @@ namespace HeroscapeCardManager.Services
         public static string PredictImageFileName(string cardName, string sourcePath)
         {
             string ext = Path.GetExtension(sourcePath ?? "");
-            if (string.IsNullOrWhiteSpace(ext)) ext = ".jpg";
+            if (string.IsNullOrWhiteSpace(ext)) ext = ".png";
             string sanitised = SanitiseFileName(cardName);
             if (string.IsNullOrWhiteSpace(sanitised)) sanitised = "card";
             return sanitised + ext;

@@ -27,7 +27,7 @@ public static class SetWaveData
             while (r.Read())
                 sets[r.GetString(0)] = (r.IsDBNull(1) ? 999 : r.GetDouble(1), r.IsDBNull(2) ? "" : r.GetString(2));
         }
-        catch { }
+        catch { return sets; }
         _sets = sets;
         _loadedKey = path + "|" + File.GetLastWriteTimeUtc(path).Ticks;
         return _sets;

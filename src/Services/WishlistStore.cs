@@ -166,6 +166,7 @@ public static class WishlistStore
         }
         catch
         {
+            return; // wishlist.json stays unwritten, so the next start tries again
         }
         lock (_lock)
         {

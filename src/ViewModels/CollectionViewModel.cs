@@ -220,7 +220,7 @@ public class CollectionViewModel : ReactiveObject
                     card.Bonded = bonded;
             }
         }
-        catch { }
+        catch (Exception ex) { ShowMessage?.Invoke($"Couldn't load the cards: {ex.Message}", "Error"); }
 
         // Wire each card with subscriptions
         foreach (var card in _allCards)
@@ -420,7 +420,7 @@ public class CollectionViewModel : ReactiveObject
             DatabaseService.TouchCard(conn, card.Id);
             DatabaseService.LogChange("edit", (owned ? "Marked owned: " : "Marked not owned: ") + card.Name);
         }
-        catch { }
+        catch (Exception ex) { ShowMessage?.Invoke($"Couldn't save {card.Name}: {ex.Message}", "Error"); }
     }
 
     private void SaveQuantityToDb(CollectionCardItem card, int qty)
@@ -435,7 +435,7 @@ public class CollectionViewModel : ReactiveObject
             DatabaseService.TouchCard(conn, card.Id);
             DatabaseService.LogChange("edit", "Quantity updated: " + card.Name);
         }
-        catch { }
+        catch (Exception ex) { ShowMessage?.Invoke($"Couldn't save {card.Name}: {ex.Message}", "Error"); }
     }
 
     private void ToggleCustom(CollectionCardItem card)
@@ -457,7 +457,7 @@ public class CollectionViewModel : ReactiveObject
             cmd.ExecuteNonQuery();
             DatabaseService.LogChange("edit", "Custom toggled: " + card.Name);
         }
-        catch { }
+        catch (Exception ex) { ShowMessage?.Invoke($"Couldn't save {card.Name}: {ex.Message}", "Error"); }
     }
 
     private void ToggleWishlist(CollectionCardItem card)
@@ -486,7 +486,7 @@ public class CollectionViewModel : ReactiveObject
             DatabaseService.TouchCard(conn, card.Id);
             DatabaseService.LogChange("edit", "Figures per card updated: " + card.Name);
         }
-        catch { }
+        catch (Exception ex) { ShowMessage?.Invoke($"Couldn't save {card.Name}: {ex.Message}", "Error"); }
     }
 
     // ----------------------------------------------------------------
@@ -509,7 +509,7 @@ public class CollectionViewModel : ReactiveObject
             touchCmd.ExecuteNonQuery();
             DatabaseService.LogChange("edit", allOwned ? "Bulk marked all owned" : "Bulk marked all not owned");
         }
-        catch { }
+        catch (Exception ex) { ShowMessage?.Invoke($"Couldn't update the cards: {ex.Message}", "Error"); return; }
 
         // Update all in-memory cards without triggering per-card DB saves (bulk guard).
         _bulkUpdate = true;

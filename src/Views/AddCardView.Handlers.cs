@@ -36,6 +36,7 @@ namespace HeroscapeCardManager.Views
                 var crop = new CropDialog(Vm.ImagePath);
                 await crop.ShowDialog(this);
                 if (crop.Saved) Vm.ReloadCurrentImage();
+                else if (crop.Error != null) await ShowMessageAsync($"The image could not be edited: {crop.Error}", "Edit Image");
             };
 
             // Scan buttons

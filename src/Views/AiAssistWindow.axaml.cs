@@ -404,7 +404,9 @@ public partial class AiAssistWindow : Window
             var sc = this.FindControl<ScrollViewer>("ChatScroll")!;
             void ApplyMaxWidth() => b.MaxWidth = Math.Max(200, sc.Bounds.Width - 56);
             ApplyMaxWidth();
-            sc.SizeChanged += (_, _) => ApplyMaxWidth();
+            EventHandler<SizeChangedEventArgs> onResize = (_, _) => ApplyMaxWidth();
+            sc.SizeChanged += onResize;
+            b.DetachedFromVisualTree += (_, _) => sc.SizeChanged -= onResize;
         }
         this.FindControl<StackPanel>("ChatMessages")!.Children.Add(b);
         ScrollChatToEnd();

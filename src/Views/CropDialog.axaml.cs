@@ -34,6 +34,7 @@ public partial class CropDialog : Window
 
     private const double HandleSize = 12;
     public bool Saved { get; private set; }
+    public string? Error { get; private set; }
 
     public CropDialog(string imagePath)
     {
@@ -103,9 +104,11 @@ public partial class CropDialog : Window
             using var ms = new MemoryStream();
             original.Save(ms, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
             ms.Position = 0;
+            var previous = _previewImage.Source as IDisposable;
             _previewImage.Source = new Bitmap(ms);
+            previous?.Dispose();
         }
-        catch { }
+        catch (Exception ex) { Error = ex.Message; Close(); return; }
 
         Dispatcher.UIThread.Post(ResetCropRect, DispatcherPriority.Background);
     }
@@ -265,7 +268,7 @@ public partial class CropDialog : Window
             original.Save(fs, ResolveEncoder(_imagePath));
             Saved = true;
         }
-        catch { }
+        catch (Exception ex) { Error = ex.Message; }
         Close();
     }
 

@@ -81,8 +81,10 @@ public partial class MainView : Window
     {
         try { _collectionWin?.Close(); } catch { }
         try { _autoBuildWin?.Close(); } catch { }
+        try { _aiAssistWin?.Close(); } catch { }
         _collectionWin  = null;
         _autoBuildWin   = null;
+        _aiAssistWin    = null;
     }
 
     protected override async void OnClosing(WindowClosingEventArgs e)

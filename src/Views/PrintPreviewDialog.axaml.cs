@@ -71,7 +71,6 @@ public partial class PrintPreviewDialog : Window
 
     private void BtnPrint_Click(object? sender, RoutedEventArgs e)
     {
-        Close();
         try
         {
             if (OperatingSystem.IsWindows())
@@ -92,7 +91,8 @@ public partial class PrintPreviewDialog : Window
             else
                 System.Diagnostics.Process.Start("lpr", new[] { _pdfPath });
         }
-        catch { /* OS may not support direct print; ignore */ }
+        catch (Exception ex) { _vm.StatusText = $"Print failed: {ex.Message}"; return; }
+        Close();
         // Do NOT delete _pdfPath — the reader needs the file to still exist.
     }
 
@@ -107,7 +107,7 @@ public partial class PrintPreviewDialog : Window
         });
         if (file is null) return;
         try { System.IO.File.Copy(_pdfPath, file.Path.LocalPath, overwrite: true); }
-        catch { /* ignore */ }
+        catch (Exception ex) { _vm.StatusText = $"Save failed: {ex.Message}"; return; }
         Close();
     }
 

@@ -60,6 +60,12 @@ public class AddCardTests
         Ui.Answer(win, "BtnApply");
         var size = SixLabors.ImageSharp.Image.Identify(image);
         Assert.Equal((40, 60), (size.Width, size.Height));
+        File.Move(image, image + ".gone");                                      // an image that can't be read is named, not dropped
+        Ui.Click(Ui.Button(win, "BtnCropImage"));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("The image could not be edited:", Ui.Texts(win.OwnedWindows.Last()));
+        Ui.Answer(win, "OK");
+        File.Move(image + ".gone", image);
 
         vm.Name = "Syvarris";
         vm.Allegiance = "Jandar";
@@ -210,7 +216,7 @@ public class AddCardTests
         using (var conn = DatabaseService.GetConnection())
             new SqliteCommand($"UPDATE cards SET image_path='{theirs}'", conn).ExecuteNonQuery();
         var (main, _, win, vm) = Open("BtnAddCard");
-        vm.OpenFileAsync = () => Task.FromResult<string?>(Image(".png"));
+        vm.OpenFileAsync = () => Task.FromResult<string?>(Image(""));             // no extension: stored as .png
         Ui.Click(Ui.Button(win, "Browse Image…"));
         vm.Name = "Foo's";
 

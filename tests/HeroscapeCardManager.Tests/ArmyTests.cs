@@ -228,6 +228,13 @@ public class ArmyTests
         Assert.Equal("125%", preview.FindControl<TextBlock>("ZoomLabel")!.Text);
         Assert.Equal([775.0, 775.0], preview.GetVisualDescendants().OfType<Image>().Select(i => i.Width));
 
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", spool);                       // no lpr: the preview stays open and says why
+        Ui.Click(preview.FindControl<Button>("BtnPrint")!);
+        Assert.StartsWith("Print failed:", pvm.StatusText);
+        Assert.True(preview.IsVisible);
+        Environment.SetEnvironmentVariable("PATH", path);
+
         Ui.Click(preview.FindControl<Button>("BtnPrint")!);
         await printing.WaitAsync(TimeSpan.FromSeconds(30));
         await StubHttp.Until(() => Directory.Exists(spool) && Directory.GetFiles(spool, "*.pdf").Length > 0);

@@ -107,11 +107,12 @@ public class AutoBuildTests
     [Fact]
     public void Generate_AtMostPlacesHeroesWhenSquadsFallShortOfThePoints()
     {
-        SeedHeroesAndSquads();   // the fill takes each squad once: 400 pts
-        var army = ArmyGeneratorService.Generate(new ArmyConstraints { PointsTarget = 600, HeroMode = HeroCountMode.AtMost, HeroCount = 2 });
+        SeedHeroesAndSquads();   // the fill takes every owned copy of a squad (Squad X three times), a unique squad once: 600 pts
+        var army = ArmyGeneratorService.Generate(new ArmyConstraints { PointsTarget = 800, HeroMode = HeroCountMode.AtMost, HeroCount = 2 });
 
         Assert.True(army.IsValid, army.Summary);
-        Assert.Equal((600, 2), (army.TotalPoints, army.HeroCount));
+        Assert.Equal((800, 2), (army.TotalPoints, army.HeroCount));
+        Assert.Equal((3, 1), (army.Cards.Count(c => c.Name == "Squad X"), army.Cards.Count(c => c.Name == "Squad Y")));
     }
 
     [Fact]

@@ -191,6 +191,15 @@ public class CollectionTests
         await o.Vm.ReturnToMyDatabaseCommand.Execute();
         Assert.Equal(["Agent Carr", "Raelin"], o.MainVm.AllCardNames);
 
+        string notADatabase = TempFile(".db");                  // viewing a file that is no database says so
+        File.WriteAllText(notADatabase, "hello");
+        var messages = new List<string>();
+        (o.Vm.OpenFileAsync, o.Vm.ShowMessage) = ((_, _) => Task.FromResult<string?>(notADatabase), (m, _) => { messages.Add(m); return Task.CompletedTask; });
+        await o.Vm.ImportPackageCommand.Execute();
+        Assert.StartsWith("Couldn't load the cards:", Assert.Single(messages));
+        await o.Vm.ReturnToMyDatabaseCommand.Execute();
+        o.Vm.OpenFileAsync = (_, _) => Task.FromResult<string?>(pkg);
+
         o.Vm.ImportChoiceAsync = (_, _) => Task.FromResult<string?>("merge");
         await o.Vm.ImportPackageCommand.Execute();
         Assert.Equal(["Agent Carr", "Krav Maga Agents", "Raelin"], o.Vm.DisplayCards.Select(c => c.Name));

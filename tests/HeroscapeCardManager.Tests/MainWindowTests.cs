@@ -239,9 +239,13 @@ public class MainWindowTests
 
         DatabaseService.InitialiseSession();                    // no change: closes without asking
         (win, _) = Open();
+        Ui.Click(Ui.Button(win, "BtnAiAssist"));
+        var assistant = (Window)typeof(MainView).GetField("_aiAssistWin", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(win)!;
+        Assert.True(assistant.IsVisible);
         win.Close();
         Assert.False(win.IsVisible);
         Assert.Empty(win.OwnedWindows);
+        Assert.False(assistant.IsVisible);                      // the assistant window closes with the main window
     }
 
     [AvaloniaFact]
